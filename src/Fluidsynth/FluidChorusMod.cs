@@ -1,0 +1,11 @@
+/*
+ * Waveform choices for the synthesizer's chorus modulation: sine or triangle.
+ */
+namespace Fluidsynth
+{
+	public enum FluidChorusMod
+	{
+		Sine,
+		Triangle
+	}
+}

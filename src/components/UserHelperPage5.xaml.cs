@@ -1,0 +1,81 @@
+using System;
+using System.Diagnostics.Eventing.Reader;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Shapes;
+
+namespace dalroren.components
+{
+    /// <summary>
+    /// Interaction logic for UserHelperPage5.xaml
+    /// </summary>
+    public partial class UserHelperPage5 : UserControl
+    {
+        public EventHandler OnExit;
+        public EventHandler OnPre;
+        public EventHandler OnNext;
+
+        public static readonly DependencyProperty BoundsProperty =
+            DependencyProperty.Register(nameof(Bounds), typeof(Rect), typeof(UserHelperPage5), new PropertyMetadata(new Rect(0, 36, 180, 58)));
+        public Rect Bounds
+        {
+            get => (Rect)GetValue(BoundsProperty);
+            set
+            {
+                if ((Rect)GetValue(BoundsProperty) != value)
+                {
+                    SetValue(BoundsProperty, value);
+                }
+            }
+        }
+
+
+        SingerTrackTickerView SingerTrackRight;
+        public UserHelperPage5()
+        {
+            DataContext = this;
+            InitializeComponent();
+            SingerTrackRight = VisualHelper.FindChild<SingerTrackTickerView>(null, Application.Current.MainWindow, "SingerTrackRight");
+        }
+
+        private void Pre_Click(object sender, RoutedEventArgs e)
+        {
+            OnPre?.Invoke(sender, e);
+        }
+        private void Next_Click(object sender, RoutedEventArgs e)
+        {
+            OnNext?.Invoke(sender, e);
+        }
+        private void Exit_Click(object sender, RoutedEventArgs e)
+        {
+            SingerTrackRight = null;
+            OnExit?.Invoke(sender, e);
+        }
+        private void OnLayoutUpdated(object sender, EventArgs e)
+        {
+            if (SingerTrackRight != null && Visibility == Visibility.Visible)
+            {
+                Rect rect = VisualHelper.BoundsTransformTo(SingerTrackRight, this);
+                Bounds = new Rect(rect.Left, rect.Top-53, Math.Max(rect.Width-20, 0), Math.Max(rect.Height+43, 0));
+            }
+
+            Geometry clipGeo = new RectangleGeometry(new Rect(0, 0, ActualWidth, ActualHeight));
+            var clips = UserHelperUtilities.GetClipRectangles(this);
+            foreach (Rectangle helper in clips)
+            {
+                Geometry geo = helper.RenderedGeometry;
+                Point vec = helper.TranslatePoint(new Point(), ClipBack);
+                geo.Transform = new TranslateTransform(vec.X, vec.Y);
+                clipGeo = Geometry.Combine(clipGeo, geo, GeometryCombineMode.Exclude, null);
+            }
+
+            if (ClipBack.Clip == null ||
+                !Geometry.Combine(ClipBack.Clip, clipGeo, GeometryCombineMode.Xor, null).IsEmpty())
+            {
+                ClipBack.Clip = clipGeo;
+            }
+        }
+    }
+}
