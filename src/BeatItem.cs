@@ -1,4 +1,3 @@
-using dalroren.components.Piano;
 using dalroren.utility;
 using System;
 

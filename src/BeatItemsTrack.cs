@@ -1,4 +1,3 @@
-using dalroren.components.Piano;
 using System.Collections.Generic;
 
 namespace dalroren

@@ -7,13 +7,12 @@ using System.Linq;
 
 using NLog;
 using Melanchall.DryWetMidi.Core;
-using Melanchall.DryWetMidi.MusicTheory;
 using Melanchall.DryWetMidi.Interaction;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using dalroren.utility;
-using dalroren.components.Piano;
+using static dalroren.components.Piano;
 using dalroren.MidiControl;
 using System.Text.RegularExpressions;
 using dalroren.pinyin;

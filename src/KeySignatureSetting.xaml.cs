@@ -1,5 +1,5 @@
 using dalroren.CommonControl;
-using dalroren.components.Piano;
+using static dalroren.components.Piano;
 using System.Collections.Generic;
 using System.Windows;
 

@@ -1,4 +1,4 @@
-using dalroren.components.Piano;
+using static dalroren.components.Piano;
 
 namespace dalroren
 {

@@ -1,5 +1,4 @@
 using System.Windows;
-using dalroren.msg;
 
 namespace dalroren
 {

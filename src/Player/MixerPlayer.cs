@@ -12,12 +12,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Melanchall.DryWetMidi.Interaction;
-using Melanchall.DryWetMidi.Tools;
 using NAudio.Wave;
 using NAudio.Wave.Asio;
 using NAudio.Dsp;
 using dalroren.Ex;
-using Melanchall.DryWetMidi.Standards;
 using System.Windows;
 
 namespace dalroren.Player

@@ -8,7 +8,6 @@
  * a plain float array and applied back, and Dispose closes the editor before releasing the plug-in
  * context.
  */
-using CefSharp.Wpf;
 using Jacobi.Vst.Core;
 using Jacobi.Vst.Host.Interop;
 using Melanchall.DryWetMidi.Common;

@@ -5,7 +5,6 @@
  * update sample, so the two stay aligned in time. Read must be called in sequence, because
  * current_sample_ only moves forward.
  */
-using CefSharp.Wpf;
 using NAudio.Wave;
 using System;
 

@@ -40,8 +40,8 @@ namespace dalroren.ViewModel
         {
             // Handlers are attached to CommandManager.RequerySuggested, so WPF decides when
             // controls re-query CanExecute.
-            add { CommandManager.RequerySuggested += value; }
-            remove { CommandManager.RequerySuggested -= value; }
+            add { System.Windows.Input.CommandManager.RequerySuggested += value; }
+            remove { System.Windows.Input.CommandManager.RequerySuggested -= value; }
         }
 
         public void Execute(object parameter)

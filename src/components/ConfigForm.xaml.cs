@@ -1,5 +1,4 @@
 using dalroren.CommonControl;
-using dalroren.editor;
 using System;
 using System.Collections.Generic;
 using System.Windows;

@@ -2,7 +2,6 @@ using dalroren.components;
 using dalroren.glob;
 using dalroren.model;
 using dalroren.Player;
-using dalroren.render;
 using Melanchall.DryWetMidi.Core;
 using Melanchall.DryWetMidi.Interaction;
 using System;

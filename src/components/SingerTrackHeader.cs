@@ -2,7 +2,6 @@ using System;
 using dalroren.CommonControl;
 using dalroren.model;
 using dalroren.Statistics;
-using dalroren.Utilities;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;

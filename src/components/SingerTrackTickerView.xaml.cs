@@ -9,8 +9,6 @@ using System.Windows.Media;
 using Jacobi.Vst.Core;
 using dalroren.model;
 using dalroren.glob;
-using dalroren.operation;
-using Melanchall.DryWetMidi.Multimedia;
 using NAudio.Midi;
 
 namespace dalroren.components

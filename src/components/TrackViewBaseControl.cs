@@ -11,7 +11,6 @@ using Windows = System.Windows;
 using System.Windows.Markup;
 using Microsoft.Win32.SafeHandles;
 using System.Runtime.Remoting.Messaging;
-using CefSharp.Wpf;
 using System.Windows.Media.Effects;
 
 namespace dalroren.components

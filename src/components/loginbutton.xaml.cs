@@ -1,5 +1,4 @@
 using dalroren.CommonControl;
-using dalroren.File;
 using dalroren.User;
 using NLog;
 using System;

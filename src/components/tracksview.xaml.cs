@@ -14,10 +14,7 @@ using Melanchall.DryWetMidi.Interaction;
 using dalroren.glob;
 using dalroren.model;
 using System.Xml.Linq;
-using dalroren.Player.Project;
 using dalroren.Player.WaveFormRender;
-using Melanchall.DryWetMidi.Tools;
-using dalroren.util;
 
 namespace dalroren.components
 {

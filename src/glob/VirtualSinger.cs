@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 
 using dalroren;
-using dalroren.Bean;
+using dalroren.ActHelper;
 using dalroren.Base;
 using dalroren.network;
 using System.IO;

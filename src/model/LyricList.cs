@@ -7,7 +7,7 @@
  * only in-range notes, so the flag must change in step with every event.
  */
 using dalroren.components;
-using dalroren.components.Piano;
+using static dalroren.components.Piano;
 using System;
 using System.Collections;
 using System.Collections.Generic;

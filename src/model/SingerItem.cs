@@ -4,7 +4,7 @@
  * from here when it places and colours edit boxes, and it fills both note lists.
  */
 using dalroren.components;
-using dalroren.components.Piano;
+using static dalroren.components.Piano;
 using NAudio.Midi;
 using NLog.LayoutRenderers;
 using System.Collections.Generic;

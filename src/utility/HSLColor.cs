@@ -11,10 +11,6 @@ using System.Windows;
 using System.Windows.Ink;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using static dalroren.Database.DataMigration;
-using dalroren.Database;
-using ChnCharInfo;
-using dalroren.InternetLiveConvert;
 
 namespace dalroren.utility
 {

@@ -18,27 +18,19 @@ using dalroren.network;
 using dalroren.utility;
 using System.Linq.Expressions;
 using System.Windows.Media.Effects;
-using dalroren.dialog;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using static dalroren.Base.Rectangle;
 using static dalroren.Statistics.CarrierPigeonProtocol;
-using dalroren.audioex;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using System.Windows.Documents;
 using System.Windows.Shapes;
 using System.Windows.Ink;
-using ChnCharInfo;
-using Fluent;
-using CefSharp.Wpf;
 using NAudio.Wave;
 using NAudio.CoreAudioApi;
 using dalroren.Statistics;
-using dalroren.timemask;
 using System.Windows.Interop;
 using System.Printing;
-using dalroren.InternetLiveConvert;
 using Melanchall.DryWetMidi.Common;
 
 namespace dalroren.utility
