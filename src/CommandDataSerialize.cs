@@ -1036,7 +1036,7 @@ namespace dalroren
                 long MicrosecondsPerQuarterNote = item.Value<long>("MicrosecondsPerQuarterNote");
                 if (Time >= 0 && Time <= int.MaxValue && MicrosecondsPerQuarterNote > 0 && MicrosecondsPerQuarterNote < int.MaxValue)
                 {
-                    mana.SetTempo(Time, Tempo.FroMicrosecondsPerQuarterNote(MicrosecondsPerQuarterNote));
+                    mana.SetTempo(Time, new Tempo(MicrosecondsPerQuarterNote));
                 }
                 else
                 {

@@ -15,7 +15,6 @@ using Melanchall.DryWetMidi.Interaction;
 using NAudio.Wave;
 using NAudio.Wave.Asio;
 using NAudio.Dsp;
-using dalroren.Ex;
 using System.Windows;
 
 namespace dalroren.Player
@@ -55,7 +54,7 @@ namespace dalroren.Player
             {
                 // The playback time is treated as metric time and converted to MIDI ticks through
                 // the tempo map, because the VolumeMap is looked up by tick position.
-                var midi_time_span = ((MetricTimeSpan)time).ConvertTo<MidiTimeSpan>(tempo_map_);
+                var midi_time_span = TimeConverter.ConvertTo<MidiTimeSpan>((MetricTimeSpan)time, tempo_map_);
 
                 var value = items_.GetValueAtTime(midi_time_span.TimeSpan);
                 // Only the overall Volume is scaled; left, right and mute pass through unchanged

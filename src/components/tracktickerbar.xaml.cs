@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using TNameSpace;
+using dalroren;
 
 namespace dalroren.components
 {

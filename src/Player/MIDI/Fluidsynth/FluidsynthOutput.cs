@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using Fluidsynth;
 using Melanchall.DryWetMidi.Core;
 using Melanchall.DryWetMidi.Devices;
+using MidiEvent = Melanchall.DryWetMidi.Core.MidiEvent;
 using NLog;
 
 namespace dalroren.Player.MIDI.Fluidsynth
