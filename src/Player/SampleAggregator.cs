@@ -1,7 +1,8 @@
 /*
  * Wraps an ISampleProvider and passes its samples through on Read, scaling them in place by the
  * current StereoVolume. Stereo gets separate left and right gains; any other channel count gets
- * the overall gain alone. It also holds the min/max and FFT state and the events that report them.
+ * the overall gain alone. The first sample of each frame feeds the min/max and FFT state and the
+ * events that report them.
  */
 using System;
 using NAudio.Dsp;
@@ -136,6 +137,7 @@ namespace dalroren.Player
                         buffer[n + offset + i] *= Volume.Mute ? 0 : Volume.Volume;
                 }
 
+                Add(buffer[n + offset]);
                 n += channels;
             }
 
