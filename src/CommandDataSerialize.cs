@@ -743,7 +743,7 @@ namespace dalroren
                 return null;
             }
 
-            Track.TrackType trackType = (Track.TrackType)track_item.Value<int>("Type");
+            TrackType trackType = (TrackType)track_item.Value<int>("Type");
 
             string Name = track_item.Value<string>("Name");
 
@@ -874,7 +874,7 @@ namespace dalroren
                 return null;
             }
 
-            Track.TrackType trackType = (Track.TrackType)track_item.Value<int>("Type");
+            TrackType trackType = (TrackType)track_item.Value<int>("Type");
 
             string Name = track_item.Value<string>("Name");
 

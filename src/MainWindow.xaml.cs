@@ -109,7 +109,7 @@ namespace dalroren
             m_music_grid.model.SetMusicScoreFile(file_);
 
             // 初始化tone编辑界面的denominator , 在tone编辑界面切换denominator的时候, 主界面的denominator应该同步修改
-            dalroren.glob.SelectorController.GetInstence().SetDenominator(denominator);
+            dalroren.SelectorController.GetInstence().SetDenominator(denominator);
 
             //场景底部标尺区域
             m_music_grid_tittle.SetMusicScoreFile(file_);
@@ -395,7 +395,7 @@ namespace dalroren
             m_music_grid_tittle.SetDenominator(denominator);
 
             // 初始化tone编辑界面的denominator , 在tone编辑界面切换denominator的时候, 主界面的denominator应该同步修改
-            dalroren.glob.SelectorController.GetInstence().SetDenominator(denominator);
+            dalroren.SelectorController.GetInstence().SetDenominator(denominator);
         }
 
         private void CreateScrollAnimation(double from, double to, DependencyProperty dp)

@@ -1391,7 +1391,7 @@ namespace dalroren
 
                 int step = (int)d.step_edit.SelectedItem; // 伴奏间隔拍数
 
-                int type = d.GetChordType();  // 使用独立贝斯/钢琴音轨
+                ChordsSelect.ChordType type = d.GetChordType();  // 使用独立贝斯/钢琴音轨
 
                 int hand = (int)d.hand_edit.SelectedItem; // 使用单手、双手选项
 

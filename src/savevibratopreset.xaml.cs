@@ -45,7 +45,7 @@ namespace dalroren
                             KMessageBox.Show("名称与预设相同，请修改。");
                             return;
                         }
-                        if (KMessageBox.Show($"\"{this.textBox.Text}\"已存在，是否覆盖？", "提示", KMessageBox.Button.YesNo) != KMessageBoxResult.Yes)
+                        if (KMessageBox.Show($"\"{this.textBox.Text}\"已存在，是否覆盖？", "提示", KMessageBox.Button.YesNo) != KMessageBox.Result.Yes)
                             return;
                         break;
                     }

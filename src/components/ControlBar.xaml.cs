@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static dalroren.MusicGrid;
+using static dalroren.components.MusicGrid;
 
 namespace dalroren.components
 {

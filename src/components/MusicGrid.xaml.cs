@@ -475,7 +475,7 @@ namespace dalroren.components
         private void Lyric_Edit_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
             SingerItem singer = model.GetSelectedSinger();
-            if (singer == null || singer.type != SingerType.character)
+            if (singer == null || singer.type != TrackType.Singer)
             {
                 return;
             }
@@ -782,13 +782,13 @@ namespace dalroren.components
             // 修复小菜单
             SingerItem singer = model.GetSingerList()[id];
             myControl.VolumText.Visibility = Visibility.Hidden;
-            if (singer == null || singer.type != SingerType.character)
+            if (singer == null || singer.type != TrackType.Singer)
             {
                 myControl.modifyLyricMenu.IsEnabled = false;
                 myControl.modifyPinyinMenu.IsEnabled = false;
                 myControl.TextBox.Visibility = Visibility.Hidden;
             }
-            if (item.m_bi.Style != BeatItem.style.normal)
+            if (item.m_bi.Style != BeatItem.style.none)
             {
                 AddSingStyle(item);
             }
@@ -1005,7 +1005,7 @@ namespace dalroren.components
         //设置当前歌词框状态
         private void AddSingStyle(LyricItem item)
         {
-            if (item.m_bi.Style == BeatItem.style.normal || item.edit == null)
+            if (item.m_bi.Style == BeatItem.style.none || item.edit == null)
             {
                 return;
             }

@@ -98,7 +98,7 @@ namespace dalroren.components
                     var block_rect = new Rect(0, yy - this.GridModel.m_editHeight, w, this.GridModel.m_editHeight);
                     if (p == 1 || p == 3 || p == 6 || p == 8 || p == 10)
                     {
-                        if (sm.keyTypeMode == Piano.KeyTypeMode.Random)
+                        if (sm.keyTypeMode == Piano.KeyTypeMode.Normal)
                         {
                             drawingContext.DrawRectangle(bd, null, block_rect);
                         }
@@ -186,7 +186,7 @@ namespace dalroren.components
                 }
             }
 
-            if (sm.type == model.SingerItem.TrackType.Vocal)
+            if (sm.type == TrackType.Singer)
             {
                 double pitch_up = GridModel.GetSimpleKeyY(sm.upPitch, sm);
                 if(pitch_up < 0)

@@ -8,7 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
-using static dalroren.components.BeatItem;
+using static dalroren.BeatItem;
 
 namespace dalroren.components
 {

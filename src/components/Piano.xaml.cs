@@ -284,7 +284,7 @@ namespace dalroren.components
                     channel = midi_track.Channel;
                 }
             }
-            else if (track_type == TrackType.VOCAL)//人声音轨要判断TrackID
+            else if (track_type == TrackType.Singer)//人声音轨要判断TrackID
             {
                 if (track_id != track.TrackID)
                 {

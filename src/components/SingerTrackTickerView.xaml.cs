@@ -77,7 +77,7 @@ namespace dalroren.components
             this.TrackSelector.ScaleView = default_hori_scaling;
 
             //添加播放指针
-            dalroren.glob.SelectorController.GetInstence().AddSelector(this.TrackSelector);
+            dalroren.SelectorController.GetInstence().AddSelector(this.TrackSelector);
 
             this.is_draging = false;
 
@@ -153,7 +153,7 @@ namespace dalroren.components
                     }
                 }
             }
-            else if (Track_Type == TrackType.MUSIC || Track_Type == TrackType.MIDI)
+            else if (Track_Type == TrackType.Singer || Track_Type == TrackType.MIDI)
             {
                 if(GridModel == null || MusicScoreFile == null)
                 {
@@ -162,7 +162,7 @@ namespace dalroren.components
 
                 SortedList<string, SingerItem> list = GridModel.GetSingerList();
                 string str = "双击编辑";
-                if(list.ContainsKey(TrackID) && Track_Type == TrackType.MUSIC)
+                if(list.ContainsKey(TrackID) && Track_Type == TrackType.Singer)
                 {
                     SingerItem item = list[TrackID];
                     str += '\"' + item.display_name + '\"';

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using static dalroren.components.UserHelperUtilities;
+using static dalroren.UserHelperUtilities;
 
 namespace dalroren.components
 {

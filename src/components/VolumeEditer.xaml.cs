@@ -163,7 +163,7 @@ namespace dalroren.components
             {
                 foreach (Point point in points)
                 {
-                    if (item.type == TrackType.AUDIO && point.X == 0 && point.Y == 1)
+                    if (item.type == TrackType.Singer && point.X == 0 && point.Y == 1)
                     {
                         continue;
                     }
@@ -198,7 +198,7 @@ namespace dalroren.components
                 return;
             }
             List<Point> points = null;
-            if (singer.type == TrackType.AUDIO)
+            if (singer.type == TrackType.Singer)
             {
                 points = singer.volume_list.VolumePoints;
             }
@@ -235,7 +235,7 @@ namespace dalroren.components
             List<Point> list = new List<Point>();
             if (ellipseList.Count == 0)
             {
-                if (singer.type == TrackType.AUDIO)
+                if (singer.type == TrackType.Singer)
                 {
                     if (singer.volume_list.VolumePoints.Count > 0)
                     {
@@ -264,7 +264,7 @@ namespace dalroren.components
                 Point point = new Point(tick, v);
                 list.Add(point);
             }
-            if (singer.type == TrackType.AUDIO)
+            if (singer.type == TrackType.Singer)
             {
                 singer.volume_list = new VolumeMap(list, LinePointHelp.LineType.line);
                 singer.volume_list.SetDefaultValue(1);
@@ -344,7 +344,7 @@ namespace dalroren.components
 
             double y = edit.ActualHeight;
             Point p;
-            if (singer.type == TrackType.AUDIO)
+            if (singer.type == TrackType.Singer)
             {
                 y = edit.ActualHeight / 2;
                 p = new Point(0, y);

@@ -618,7 +618,7 @@ namespace dalroren.model
         public LyricItem CheckPlaySet(string singer_id)
         {
             SingerItem singer_item = m_tes.singer_list[singer_id];
-            if (singer_item == null || singer_item.type != TrackType.Singing)
+            if (singer_item == null || singer_item.type != TrackType.Singer)
             {
                 return null;
             }
@@ -1550,7 +1550,7 @@ namespace dalroren.model
                 return;
             }
             var singer_item = m_tes.singer_list[m_tes.select_singer];
-            if ((singer_item == null) || singer_item.type != TrackType.Singing)
+            if ((singer_item == null) || singer_item.type != TrackType.Singer)
             {
                 return;
             }
@@ -1567,7 +1567,7 @@ namespace dalroren.model
                 LyricItem curr_item = itemlist.Values[i];
                 if (curr_item.ori_rect.Left == last_left && next_is_last == true)
                 {
-                    if (curr_item.m_bi.Style == BeatItem.style.note)
+                    if (curr_item.m_bi.Style == BeatItem.style.none)
                     {
                         curr_item.m_bi.Style = BeatItem.style.breath;
                         addbreath.Add(curr_item.m_bi);
@@ -1822,7 +1822,7 @@ namespace dalroren.model
                     BeatItem bi = music_source_file.CreateBeatItem();
                     bi.StartTick = x + off;
                     bi.Track = chord[i];
-                    if (type == ChordsSelect.ChordType.ARPEGGIO)
+                    if (type == ChordsSelect.ChordType.fix_end)
                     {
                         len = chord_len - off;
                     }
@@ -1952,7 +1952,7 @@ namespace dalroren.model
         public void UpdateAllPinyin()
         {
             var singer = GetSelectedSinger();
-            if (singer == null || singer.type != TrackType.Singing)
+            if (singer == null || singer.type != TrackType.Singer)
             {
                 return;
             }
@@ -2190,7 +2190,7 @@ namespace dalroren.model
             {
                 return;
             }
-            ChangeDisplayMode(si.id, notify, si.baseKeyMode, simple ? components.Piano.KeyTypeMode.Simple: components.Piano.KeyTypeMode.NomalPiano);
+            ChangeDisplayMode(si.id, notify, si.baseKeyMode, simple ? components.Piano.KeyTypeMode.Simple: components.Piano.KeyTypeMode.Normal);
         }
         public void ChangeDisplayMode(string singer, bool notify, components.Piano.BaseKeyMode baseKeyMode, components.Piano.KeyTypeMode keyTypeMode)
         {
@@ -2607,14 +2607,14 @@ namespace dalroren.model
             CheckRomoveSinger(tracks);
             foreach (var track in tracks)
             {
-                if ((track.Type == TrackType.Singing || track.Type == TrackType.MIDI))
+                if ((track.Type == TrackType.Singer || track.Type == TrackType.MIDI))
                 {
                     SingerTrack singer_track = track as SingerTrack;
                     MIDITrack midi_track = track as MIDITrack;
                     List<BeatItem> beatItems = null;
                     VolumeMap vm = null;
                     ControlMap cm = null;
-                    if (track.Type == TrackType.Singing && singer_track != null)
+                    if (track.Type == TrackType.Singer && singer_track != null)
                     {
                         beatItems = singer_track.Items;
                         vm = singer_track.Volume;

@@ -98,7 +98,7 @@ namespace dalroren.Player.WaveFormRender
 
             TrackSelector.ScaleView = 2;
             // Registers this track's selector with the shared SelectorController instance.
-            glob.SelectorController.GetInstence().AddSelector(TrackSelector);
+            SelectorController.GetInstence().AddSelector(TrackSelector);
         }
 
 
