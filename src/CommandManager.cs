@@ -67,20 +67,25 @@ namespace dalroren
             if(combination_commands_ == null)
             {
                 combination_commands_ = new List<BaseCommand>();
+                combination_pre_data_ = CurrentData;
             }
         }
 
         /// <summary>
-        /// Until this runs at depth 0, queued commands are not executed, so CurrentData and
-        /// anything read from it inside the group still show the state from before the group. A
-        /// group with no edits still records an empty CombinationCommand.
+        /// Inside the group each queued command is applied to CurrentData at once, so the next one
+        /// is built from the state it leaves; listeners hear of the group only here. A group with no
+        /// edits records nothing.
         /// </summary>
         public void EndCombinationCommands()
         {
             --combination_commands_depht_;
             if(combination_commands_depht_ == 0 && combination_commands_ != null)
             {
-                AddCommdInternal(new CombinationCommand(combination_commands_));
+                if (combination_commands_.Count > 0)
+                {
+                    CurrentData = combination_pre_data_;
+                    AddCommdInternal(new CombinationCommand(combination_commands_));
+                }
                 combination_commands_ = null;
             }
         }
@@ -131,6 +136,7 @@ namespace dalroren
             if(combination_commands_ != null)
             {
                 combination_commands_.Add(command);
+                CurrentData = command.Execute(CurrentData);
             }
             else
             {
@@ -316,8 +322,8 @@ namespace dalroren
         }
 
         /// <summary>
-        /// Only the name is compared. A different singer_info under an unchanged name records
-        /// nothing. For tracks that are not singer tracks, the old singer info is recorded as null.
+        /// A new name or a singer of another template is recorded. For tracks that are not singer
+        /// tracks, the old singer info is recorded as null.
         /// </summary>
         public void SetTrackInfo(string track_id, string singer_name, SingerInfo singer_info)
         {
@@ -325,7 +331,7 @@ namespace dalroren
             {
                 if (item.TrackID == track_id)
                 {
-                    if (item.Name != singer_name)
+                    if (item.Name != singer_name || (item as SingerTrack)?.SingerInfo?.TemplateID != singer_info?.TemplateID)
                     {
                         AddCommd(new SetTrackNameCommand(track_id, item.Name, (item as SingerTrack)?.SingerInfo, singer_name, singer_info));
                     }
@@ -650,6 +656,7 @@ namespace dalroren
         /// </summary>
         private long combination_commands_depht_ = 0;
         private List<BaseCommand> combination_commands_;
+        private CommandData combination_pre_data_;
         /// <summary>
         /// Index of the last applied command, or -1 when the history is empty.
         /// </summary>

@@ -328,7 +328,7 @@ namespace dalroren
             {
                 return res;
             }
-            foreach (var c in commands_)
+            foreach (var c in Enumerable.Reverse(commands_))
             {
                 res = c.Undo(res);
             }

@@ -490,11 +490,10 @@ namespace dalroren
             if (instrumentsSelectForm.ShowDialog() == true)
             {
                 track = File.CreateMIDITrack();
-                track.Program = instrumentsSelectForm.program_;
-                track.SetTrackName(instrumentsSelectForm.name_); // 获取音轨名称
-                
                 if (track != null)
                 {
+                    track.Program = instrumentsSelectForm.program_;
+                    track.SetTrackName(instrumentsSelectForm.name_); // 获取音轨名称
                     File.AddMIDITrack(track);
                 }
             }

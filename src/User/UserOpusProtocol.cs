@@ -328,6 +328,7 @@ namespace dalroren.User
                             var data_jobj = token.ToObject<JObject>();
                             if (data_jobj != null)
                             {
+                                success = true;
                                 callback?.Invoke(success, error_code, error, data_jobj);
                                 return data_jobj;
                             }

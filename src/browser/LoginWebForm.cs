@@ -93,7 +93,7 @@ namespace dalroren.browser
                     if (response.TryGetValue("token", out token))
                     {
                         user.Token = response.GetValue("token").ToObject<string>();
-                        user.Username = token.ToObject<string>();
+                        user.Username = response.Value<string>("username") ?? "";
                         user.AutoLogin = true;
                         if (response.TryGetValue("auto_login", out token))
                         {

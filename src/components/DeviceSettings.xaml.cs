@@ -60,7 +60,7 @@ namespace dalroren.components
             }
             else
             {
-                AuidoOutputDevice.SelectedIndex = GetSelectIndex(audio_output_, RegistryConfig.Default.MIDIOutput);
+                AuidoOutputDevice.SelectedIndex = GetSelectIndex(audio_output_, RegistryConfig.Default.AudioOutput);
             }
         }
 

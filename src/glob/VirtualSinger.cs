@@ -252,7 +252,7 @@ namespace dalroren.glob
             cancled_ = null;
             if (GlobalTips.Get().CanClose())
             {
-                cancled_ = !GlobalTips.Get().ShowDialog();
+                cancled_ = GlobalTips.Get().ShowDialog() == true;
                 GlobalTips.Get().Reset();
             }
         }
@@ -495,7 +495,7 @@ namespace dalroren.glob
 
             if (GlobalTips.Get().CanClose())
             {
-                cancled_ = !GlobalTips.Get().ShowDialog();
+                cancled_ = GlobalTips.Get().ShowDialog() == true;
                 GlobalTips.Get().Reset();
             }
         }
@@ -624,7 +624,7 @@ namespace dalroren.glob
             cancled_ = null;
             if (GlobalTips.Get().CanClose())
             {
-                cancled_ = !GlobalTips.Get().ShowDialog();
+                cancled_ = GlobalTips.Get().ShowDialog() == true;
                 GlobalTips.Get().Reset();
             }
         }

@@ -1910,7 +1910,7 @@ namespace dalroren.model
                 {
                     break;
                 }
-                index += s.Length;
+                index = lyric.IndexOf(s, index, StringComparison.Ordinal) + s.Length;
                 if (item.m_bi.Lyric != s)
                 {
 
