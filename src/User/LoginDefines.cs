@@ -1,0 +1,36 @@
+/*
+ * The business ID sent with a mobile code request, and the login server's error codes that
+ * UserManager turns into texts.
+ */
+namespace dalroren.User
+{
+    public enum MobileCodeBusinessID
+    {
+        MOBILE_CODE_LOGIN = 1,
+    }
+
+    public enum LoginErrorCode
+    {
+        LOGIN_SERVER_BUSY = 20001,
+        LOGIN_INVALID_ID = 20002,
+        LOGIN_FORBIDDEN_ID = 20003,
+        LOGIN_TOKEN_INVALID = 20004,
+        LOGIN_TOKEN_EXPIRED = 20005,
+        LOGIN_VARIFICATION_CODE_EXPIRED = 20006,
+        LOGIN_VERIFICATION_CODE_ERROR = 20007,
+        LOGIN_ERROR_PASSWORD_AND_VERIFICATION_CODE_REQUIRED = 20008,
+        LOGIN_ERROR_PASSWORD = 20009,
+        LOGIN_ERROR_NO_USER = 20010,
+        LOGIN_VERIFICATION_CODE_REQUIRED = 20011,
+        LOGIN_USER_EXIST = 20012,
+        LOGIN_EMAIL_EXIST = 20013,
+        LOGIN_MOBILE_EXIST = 20014,
+        LOGIN_OPERATE_FREQUENTLY = 20015,
+        LOGIN_DEVICE_MULTI_BIND = 20016,
+        LOGIN_OPERATE_VERIFICATION_CODE_REQUIRED = 20017,
+        LOGIN_NEW_DEVICE = 20018,
+        LOGIN_BIND_MOBILE_REQUIRED = 20019,
+        LOGIN_ACCOUNT_VERIFICATION_FAILED = 20020,
+        LOGIN_ERROR_ACCOUNT_PASSWORD = 20021,
+    }
+}
