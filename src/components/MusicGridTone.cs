@@ -1,6 +1,5 @@
 using Melanchall.DryWetMidi.Interaction;
 using SkiaSharp;
-using SkiaSharp.Views.Desktop;
 using System;
 using System.Collections.Generic;
 using System.Linq;

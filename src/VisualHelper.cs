@@ -1,0 +1,56 @@
+/*
+ * Visual tree helpers of the user guide pages: FindChild looks a named element of type T up below
+ * parent (as KScrollView.FindChild does), BoundsTransformTo gives an element's bounds in the
+ * coordinates of another element.
+ */
+using System.Windows;
+using System.Windows.Media;
+
+namespace dalroren
+{
+    public static class VisualHelper
+    {
+        /// <summary>
+        /// Depth-first search below parent for a T named childName (any T when childName is empty)
+        /// whose TemplatedParent is templated_parent.
+        /// </summary>
+        public static T FindChild<T>(DependencyObject templated_parent, DependencyObject parent, string childName) where T : DependencyObject
+        {
+            if (parent == null)
+            {
+                return null;
+            }
+            int count = VisualTreeHelper.GetChildrenCount(parent);
+            for (int i = 0; i < count; i++)
+            {
+                DependencyObject child = VisualTreeHelper.GetChild(parent, i);
+                if (child is T found)
+                {
+                    if (string.IsNullOrEmpty(childName))
+                    {
+                        return found;
+                    }
+                    if (child is FrameworkElement element && element.TemplatedParent == templated_parent && element.Name == childName)
+                    {
+                        return found;
+                    }
+                }
+                T result = FindChild<T>(templated_parent, child, childName);
+                if (result != null)
+                {
+                    return result;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// element's bounds (0, 0, ActualWidth, ActualHeight) in target's coordinates.
+        /// </summary>
+        public static Rect BoundsTransformTo(FrameworkElement element, Visual target)
+        {
+            GeneralTransform transform = element.TransformToVisual(target);
+            return transform.TransformBounds(new Rect(0, 0, element.ActualWidth, element.ActualHeight));
+        }
+    }
+}
