@@ -72,6 +72,13 @@ namespace dalroren
             singer_cart_list.Add(mj);
 
             CheckSinger(name);
+            foreach (var card in singer_cart_list)
+            {
+                var singer = SingerList.Get().GetSinger(card.Data);
+                card.Title = singer.DisplayName;
+                card.SingerImage = StringToImageSource.LoadImage(singer.image);
+                card.IsChecked = card.Data == SelectedName;
+            }
         }
 
         private void Button_Click(object sender, RoutedEventArgs e)
@@ -120,7 +127,10 @@ namespace dalroren
             {
                 foreach (var bts in singer_cart_list)
                 {
-                    bts.IsPlaying = false;
+                    if (bts != b)
+                    {
+                        bts.IsPlaying = false;
+                    }
                 }
                 Listen(data + ".mp3");
             }
