@@ -112,6 +112,7 @@ namespace dalroren.User
         public bool Init()
         {
             protocol_ = new UserProtocol();
+            LoadHistory();
             return true;
         }
 
