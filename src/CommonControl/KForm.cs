@@ -1,6 +1,6 @@
 /*
  * Base window of the program's dialogs. Its look (title bar with the close button, content, OK
- * button, rounded back in formBack) comes from the KForm style in Themes/Generic.xaml. The OK
+ * button, rounded back in formBack) comes from the KForm style in Themes/Generic.xaml, which App.xaml merges. The OK
  * button raises OnOkButtonClick and the close button OnCloseButtonClick; a dialog without an OK
  * handler is closed with DialogResult true, one without a close handler is just closed.
  */
@@ -49,6 +49,13 @@ namespace dalroren.CommonControl
         static KForm()
         {
             DefaultStyleKeyProperty.OverrideMetadata(typeof(KForm), new FrameworkPropertyMetadata(typeof(KForm)));
+        }
+
+        public KForm()
+        {
+            // The style is an application resource (App.xaml merges Themes/Generic.xaml), found by
+            // KForm's type for every dialog derived from it.
+            SetResourceReference(StyleProperty, typeof(KForm));
         }
 
         public string OkButtonContent
