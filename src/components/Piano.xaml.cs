@@ -258,7 +258,7 @@ namespace dalroren.components
             CreateSimpleKey();
 
             ChangeDisplay(base_key_mode, key_type_mode);
-            dalroren.Player.MidiPlayback.Get().OnMidiEventSended += new Player.OnMidiEvent(OnMidiEventSended);
+            dalroren.Player.MidiPlayback.Get().OnMidiEventSended += new Player.MidiPlayer.OnMidiEvent(OnMidiEventSended);
             dalroren.Player.PlaybackControl.Get().OnPlay += Piano_OnPlay;
         }
 

@@ -738,7 +738,7 @@ namespace dalroren.glob
                             }
                             if (await HttpRequester.DownloadFile(url, temp))
                             {
-                                if (mix.Offset(temp, start!.Value, file_path))
+                                if (mix.Offset(temp, start!.Value, file_path, null, CancellationToken.None))
                                 {
                                     return new Tuple<bool, string>(true, file_path);
                                 }

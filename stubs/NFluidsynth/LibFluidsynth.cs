@@ -90,5 +90,29 @@ namespace Fluidsynth
 
         [DllImport(Lib)]
         public static extern int fluid_preset_get_num(IntPtr preset);
+
+        [DllImport(Lib)]
+        public static extern IntPtr new_fluid_player(IntPtr synth);
+
+        [DllImport(Lib)]
+        public static extern void delete_fluid_player(IntPtr player);
+
+        [DllImport(Lib)]
+        public static extern int fluid_player_add(IntPtr player, string midifile);
+
+        [DllImport(Lib)]
+        public static extern int fluid_player_play(IntPtr player);
+
+        [DllImport(Lib)]
+        public static extern int fluid_player_get_status(IntPtr player);
+
+        [DllImport(Lib)]
+        public static extern IntPtr new_fluid_file_renderer(IntPtr synth);
+
+        [DllImport(Lib)]
+        public static extern void delete_fluid_file_renderer(IntPtr renderer);
+
+        [DllImport(Lib)]
+        public static extern int fluid_file_renderer_process_block(IntPtr renderer);
     }
 }

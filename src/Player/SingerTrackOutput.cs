@@ -1,0 +1,82 @@
+/*
+ * The output device of one MidiPlayer. The players share the one synthesizer of MIDIOutput, so
+ * each hands its events on to it; the track volume scales the velocity of the notes it starts, and
+ * turning its notes off releases only the notes this output started.
+ */
+using Melanchall.DryWetMidi.Common;
+using Melanchall.DryWetMidi.Core;
+using Melanchall.DryWetMidi.Devices;
+using System;
+using System.Collections.Generic;
+
+namespace dalroren.Player
+{
+    public class SingerTrackOutput : IOutputDevice
+    {
+        private readonly object lock_ = new object();
+        private readonly HashSet<(byte, byte)> sounding_ = new HashSet<(byte, byte)>();
+
+        public event EventHandler<MidiEventSentEventArgs> EventSent;
+
+        public StereoVolume Volume { get; set; } = StereoVolume.Max;
+
+        public void PrepareForEventsSending()
+        {
+            MIDIOutput.Get().PrepareForEventsSending();
+        }
+
+        public void SendEvent(MidiEvent midiEvent)
+        {
+            if (midiEvent is NoteOnEvent note_on && note_on.Velocity > 0)
+            {
+                StereoVolume volume = Volume;
+                // A note's velocity stands for its loudness: the track volume times the mean of
+                // the two sides; a muted track starts no note.
+                if (volume.Mute)
+                {
+                    return;
+                }
+                double gain = volume.Volume * (volume.LeftVolume + volume.RightVolume) / 2;
+                byte velocity = (byte)Math.Max(0, Math.Min(127, Math.Round(note_on.Velocity * gain)));
+                if (velocity == 0)
+                {
+                    return;
+                }
+                midiEvent = new NoteOnEvent(note_on.NoteNumber, (SevenBitNumber)velocity) { Channel = note_on.Channel, DeltaTime = note_on.DeltaTime };
+                lock (lock_)
+                {
+                    sounding_.Add((note_on.Channel, note_on.NoteNumber));
+                }
+            }
+            else if (midiEvent is NoteEvent note_off)
+            {
+                lock (lock_)
+                {
+                    sounding_.Remove((note_off.Channel, note_off.NoteNumber));
+                }
+            }
+            MIDIOutput.Get().SendEvent(midiEvent);
+            EventSent?.Invoke(this, new MidiEventSentEventArgs(midiEvent));
+        }
+
+        public void TurnAllNotesOff()
+        {
+            List<(byte, byte)> notes;
+            lock (lock_)
+            {
+                notes = new List<(byte, byte)>(sounding_);
+                sounding_.Clear();
+            }
+            foreach (var (channel, note) in notes)
+            {
+                MIDIOutput.Get().SendEvent(new NoteOffEvent((SevenBitNumber)note, SevenBitNumber.MinValue) { Channel = (FourBitNumber)channel });
+            }
+        }
+
+        // The synthesizer belongs to MIDIOutput and stays open for the other players.
+        public void Dispose()
+        {
+            TurnAllNotesOff();
+        }
+    }
+}
