@@ -22,11 +22,6 @@ namespace dalroren.CommonControl
         private Rect render_rect_ = Rect.Empty;
         private WriteableBitmap bitmap_;
 
-        public SkiaPathElement()
-        {
-            IsHitTestVisible = false;
-        }
-
         public SKPaint Paint
         {
             get { return paint_; }
