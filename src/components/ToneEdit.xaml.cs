@@ -31,6 +31,7 @@ namespace dalroren.components
             line_list.Add("自由手绘");
             line_list.Add("锚点绘制");
             line_list.Add("颤音编辑");
+            line_list.Add("擦除");
             lineSelector.ItemsSource = line_list;
             lineSelector.SelectedIndex = 0;
         }

@@ -704,12 +704,15 @@ namespace dalroren.components
 				switch (text)
 				{
 					case "插入演唱轨":
+						AddSingerCommand?.Execute("TrackView");
 						break;
 					case "插入伴奏":
+						AddAccompaniment?.Execute("TrackView");
 						break;
 					case "插入MIDI":
 						{
 							add_track_popup.IsOpen = false;
+							AddMIDICommand?.Execute("TrackView");
 						}
 						break;
 					default:
