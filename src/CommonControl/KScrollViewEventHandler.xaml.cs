@@ -7,7 +7,7 @@ using System.Windows;
 
 namespace dalroren.CommonControl
 {
-    public class KScrollViewEventHandler :ResourceDictionary
+    public partial class KScrollViewEventHandler :ResourceDictionary
     {
         KScrollView GetScrollView(FrameworkElement obj)
         {

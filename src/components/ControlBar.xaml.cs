@@ -304,7 +304,8 @@ namespace dalroren.components
             PlaybackControl.Get().OnPlayingChanged += OnPlayingChanged;
             PlaybackControl.Get().OnLoopChanged += OnLoopChanged;
 
-            this.DataContext = this;
+            // 命令属性在绑定读取之后才由主窗口设置，加载时再设置DataContext，让绑定重新读取
+            Loaded += delegate { this.DataContext = this; };
 
             Login.PublicOpus += Login_OnPublicOpus;
 
