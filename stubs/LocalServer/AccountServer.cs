@@ -96,9 +96,10 @@ namespace LocalServer
             });
         }
 
+        // Requests signed by HttpPostDetail carry the signed-in user's ID, empty before a login.
         private Account Find(string user_id, string token)
         {
-            return Accounts.FirstOrDefault(a => a.UserID.ToString() == user_id && a.Token == token);
+            return Accounts.FirstOrDefault(a => (string.IsNullOrEmpty(user_id) || a.UserID.ToString() == user_id) && a.Token == token);
         }
 
         private static Reply SignedIn(Account account)
