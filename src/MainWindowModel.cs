@@ -490,11 +490,10 @@ namespace dalroren
             if (instrumentsSelectForm.ShowDialog() == true)
             {
                 track = File.CreateMIDITrack();
-                track.Program = instrumentsSelectForm.program_;
-                track.SetTrackName(instrumentsSelectForm.name_); // 获取音轨名称
-                
                 if (track != null)
                 {
+                    track.Program = instrumentsSelectForm.program_;
+                    track.SetTrackName(instrumentsSelectForm.name_); // 获取音轨名称
                     File.AddMIDITrack(track);
                 }
             }
@@ -1391,7 +1390,7 @@ namespace dalroren
 
                 int step = (int)d.step_edit.SelectedItem; // 伴奏间隔拍数
 
-                int type = d.GetChordType();  // 使用独立贝斯/钢琴音轨
+                ChordsSelect.ChordType type = d.GetChordType();  // 使用独立贝斯/钢琴音轨
 
                 int hand = (int)d.hand_edit.SelectedItem; // 使用单手、双手选项
 
