@@ -152,10 +152,20 @@ namespace dalroren.Tests
         }
 
         [Fact]
-        public async Task TheStatisticsKeyExchangeIsRefusedByTheStandIn()
+        public async Task StatisticsWaitForAKeyTheStandInRefuses()
         {
-            Assert.False(await new CarrierPigeonProtocol().RequestKey());
+            var service = StatisticsService.GetInstance();
+
+            Assert.True(service.Init());
+            Assert.True(service.Post(StatisticsID.ParaModeClick, "点击", "调参模式", "音频编辑"));
+            for (int i = 0; i < 50 && !server_.Requests.Any(r => r.Path == "/v2/gen"); i++)
+            {
+                await Task.Delay(100);
+            }
+            service.Quit();
+
             Assert.Contains(server_.Requests, r => r.Path == "/v2/gen" && r.Query["s"] != null && r.Query["sign"] != null);
+            Assert.DoesNotContain(server_.Requests, r => r.Path == "/v2/post");
         }
     }
 }
