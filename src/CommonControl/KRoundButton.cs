@@ -1,6 +1,6 @@
 /*
  * A text button with rounded corners. Its look comes from the KRoundButton style in
- * Themes/Generic.xaml, which draws the back with CornerRadius and lightens it on hover and press.
+ * KStyles.xaml, which draws the back with CornerRadius and lightens it on hover and press.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -14,9 +14,9 @@ namespace dalroren.CommonControl
                                                                                                      typeof(KRoundButton),
                                                                                                      new PropertyMetadata(new CornerRadius(14)));
 
-        static KRoundButton()
+        public KRoundButton()
         {
-            DefaultStyleKeyProperty.OverrideMetadata(typeof(KRoundButton), new FrameworkPropertyMetadata(typeof(KRoundButton)));
+            Style = KStyles.Get(typeof(KRoundButton));
         }
 
         public CornerRadius CornerRadius
