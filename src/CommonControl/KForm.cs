@@ -1,6 +1,6 @@
 /*
  * Base window of the program's dialogs. Its look (title bar with the close button, content, OK
- * button, rounded back in formBack) comes from the KForm style in KStyles.xaml. The OK
+ * button, rounded back in formBack) comes from the KForm style in Themes/Generic.xaml. The OK
  * button raises OnOkButtonClick and the close button OnCloseButtonClick; a dialog without an OK
  * handler is closed with DialogResult true, one without a close handler is just closed.
  */
@@ -46,10 +46,9 @@ namespace dalroren.CommonControl
         private ButtonBase ok_button_;
         private ButtonBase close_button_;
 
-        public KForm()
+        static KForm()
         {
-            Style = KStyles.Get(typeof(KForm));
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(KForm), new FrameworkPropertyMetadata(typeof(KForm)));
         }
 
         public string OkButtonContent

@@ -1,6 +1,6 @@
 /*
  * A text button with rounded corners. Its look comes from the KRoundButton style in
- * KStyles.xaml, which draws the back with CornerRadius and lightens it on hover and press.
+ * Themes/Generic.xaml, which draws the back with CornerRadius and lightens it on hover and press.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -14,9 +14,9 @@ namespace dalroren.CommonControl
                                                                                                      typeof(KRoundButton),
                                                                                                      new PropertyMetadata(new CornerRadius(14)));
 
-        public KRoundButton()
+        static KRoundButton()
         {
-            Style = KStyles.Get(typeof(KRoundButton));
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(KRoundButton), new FrameworkPropertyMetadata(typeof(KRoundButton)));
         }
 
         public CornerRadius CornerRadius

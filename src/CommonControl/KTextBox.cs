@@ -1,6 +1,6 @@
 /*
  * The text box of the program's forms (PublishForm). Its look comes from the KTextBox style in
- * KStyles.xaml: a dark rounded box with white text; it edits Text as any TextBox does.
+ * Themes/Generic.xaml: a dark rounded box with white text; it edits Text as any TextBox does.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -9,9 +9,9 @@ namespace dalroren.CommonControl
 {
     public class KTextBox : TextBox
     {
-        public KTextBox()
+        static KTextBox()
         {
-            Style = KStyles.Get(typeof(KTextBox));
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(KTextBox), new FrameworkPropertyMetadata(typeof(KTextBox)));
         }
     }
 }
