@@ -56,6 +56,8 @@ namespace dalroren.CommonControl
             // The style is an application resource (App.xaml merges Themes/Generic.xaml), found by
             // KForm's type for every dialog derived from it.
             SetResourceReference(StyleProperty, typeof(KForm));
+            // WindowStartupLocation is no dependency property, so no style can set it.
+            WindowStartupLocation = WindowStartupLocation.CenterOwner;
         }
 
         public string OkButtonContent
