@@ -30,7 +30,13 @@ namespace dalroren
                     {
                         return found;
                     }
-                    if (child is FrameworkElement element && element.TemplatedParent == templated_parent && element.Name == childName)
+                    // As in KScrollView.FindChild, a T from another template is skipped with its subtree.
+                    FrameworkElement element = child as FrameworkElement;
+                    if (element == null || element.TemplatedParent != templated_parent)
+                    {
+                        continue;
+                    }
+                    if (element.Name == childName)
                     {
                         return found;
                     }
