@@ -74,15 +74,16 @@ namespace dalroren.Tests
         }
 
         [Fact]
-        public async Task APublishedWorkIsListedUnderReview()
+        public async Task ACreatedAndPublishedWorkIsListedUnderReview()
         {
             var user = SignedIn("works");
-            server_.Works.Add(new Work { ContentID = 500 + server_.Works.Count, UserID = user.UserID, Title = "第一首", Created = 1 });
             var protocol = new UserOpusProtocol();
+            var data = new CommandData(new SingerTrackList(), Melanchall.DryWetMidi.Interaction.TempoMap.Default, new AccompanimentList(), new MIDITrackList());
             var listed = new TaskCompletionSource<UserOpus>();
 
-            Assert.True(await protocol.InnerPublishOpus(user, new JObject { { "content_id", server_.Works.Last().ContentID } }));
-            Assert.False(await protocol.InnerPublishOpus(user, new JObject { { "content_id", 1 } }));
+            var created = await protocol.PublishOpus(data, user, "第一首", "简介", "a.mp3", null);
+            Assert.True(await protocol.InnerPublishOpus(user, created));
+            Assert.False(await protocol.InnerPublishOpus(user, new JObject { { "content_id", 0 } }));
             await protocol.RequestMyList(user, 1, (success, code, error, opus) => listed.TrySetResult(success ? opus : null));
 
             var work = Assert.Single((await listed.Task).opus);
