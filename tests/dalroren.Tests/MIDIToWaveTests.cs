@@ -19,8 +19,8 @@ namespace dalroren.Tests
                 new NoteOnEvent((SevenBitNumber)60, (SevenBitNumber)100),
                 new NoteOffEvent((SevenBitNumber)60, SevenBitNumber.MinValue) { DeltaTime = 96 })).Write(midi);
             string wave = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".wav");
-            // Debian's timgm6mb-soundfont; the program ships its own SoundFont beside itself.
-            MIDIOutput.Get().SoundFontPath = "/usr/share/sounds/sf2/TimGM6mb.sf2";
+            // The program finds its SoundFont beside its executable, which is Mono here: the shipped copy is handed in.
+            MIDIOutput.Get().SoundFontPath = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Resources", "GeneralUser GS v1.471.sf2");
 
             Assert.True(MIDIToWave.ToWave(midi, wave));
 
