@@ -3,6 +3,9 @@ using dalroren.Base;
 using dalroren.User;
 using Xunit;
 
+// The tests share the program's singletons (UserManager, MIDIOutput, the statistics service): one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace dalroren.Tests
 {
     public class UserHistoryTests
@@ -11,6 +14,7 @@ namespace dalroren.Tests
         public void InitBringsBackTheSavedLastLoginUser()
         {
             string path = PathUtil.GetUserHistoryPath() + "\\user.bin";
+            string kept = File.Exists(path) ? File.ReadAllText(path) : null;
             File.WriteAllText(path, "{\"users\":[{\"userid\":7,\"username\":\"u7\",\"auto_login\":false,\"last_login\":false},"
                                     + "{\"userid\":9,\"username\":\"u9\",\"auto_login\":false,\"last_login\":true}]}");
             try
@@ -20,7 +24,14 @@ namespace dalroren.Tests
             }
             finally
             {
-                File.Delete(path);
+                if (kept == null)
+                {
+                    File.Delete(path);
+                }
+                else
+                {
+                    File.WriteAllText(path, kept);
+                }
             }
         }
     }
