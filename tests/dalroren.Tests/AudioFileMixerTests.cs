@@ -33,5 +33,24 @@ namespace dalroren.Tests
                 Assert.All(samples.Skip(4000), s => Assert.InRange(s, 16383, 16384));
             }
         }
+
+        [Fact]
+        public void OffsetEncodesMp3WhenAskedTo()
+        {
+            string source = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".wav");
+            using (var writer = new WaveFileWriter(source, new WaveFormat(44100, 16, 2)))
+            {
+                writer.WriteSamples(Enumerable.Range(0, 88200).Select(i => (short)(8000 * System.Math.Sin(i * 0.05))).ToArray(), 0, 88200);
+            }
+            string output = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".mp3");
+
+            Assert.True(new AudioFileMixer { Output = AudioFileMixer.OutputType.MP3 }.Offset(source, System.TimeSpan.FromSeconds(1), output, null, CancellationToken.None));
+
+            // MPEG audio frames at 320 kbps for 2 s: a frame sync first, about 80 kB in all.
+            byte[] mp3 = File.ReadAllBytes(output);
+            Assert.Equal(0xFF, mp3[0]);
+            Assert.Equal(0xE0, mp3[1] & 0xE0);
+            Assert.InRange(mp3.Length, 60000, 100000);
+        }
     }
 }
