@@ -4,6 +4,7 @@
  * coordinates of another element.
  */
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
 
 namespace dalroren
@@ -12,7 +13,7 @@ namespace dalroren
     {
         /// <summary>
         /// Depth-first search below parent for a T named childName (any T when childName is empty)
-        /// whose TemplatedParent is templated_parent.
+        /// whose TemplatedParent is templated_parent or the presenter of a data template.
         /// </summary>
         public static T FindChild<T>(DependencyObject templated_parent, DependencyObject parent, string childName) where T : DependencyObject
         {
@@ -30,9 +31,10 @@ namespace dalroren
                     {
                         return found;
                     }
-                    // As in KScrollView.FindChild, a T from another template is skipped with its subtree.
+                    // As in KScrollView.FindChild, a T from another control's template is skipped with its
+                    // subtree; the rows a data template makes (the track rows) are searched.
                     FrameworkElement element = child as FrameworkElement;
-                    if (element == null || element.TemplatedParent != templated_parent)
+                    if (element == null || (element.TemplatedParent != templated_parent && !(element.TemplatedParent is ContentPresenter)))
                     {
                         continue;
                     }
