@@ -23,7 +23,7 @@ namespace dalroren
 
         public static double BeatsPerMinute(this Tempo tempo)
         {
-            return 60000000.0 / tempo.MicrosecondsPerQuarterNote;
+            return tempo.BeatsPerMinute;
         }
     }
 }
