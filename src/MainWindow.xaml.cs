@@ -1391,6 +1391,7 @@ namespace dalroren
 
             control_popup_list_items = new SortedList<int, string>();
             control_popup_list_items.Add(-1, "力度");
+            control_popup_list_items.Add(-2, "选择控制器...");
             control_popup_list_items.Add(7, "CC 7 (音量)");
             control_popup_list_items.Add(64, "CC 64 (延音踏板)");
 
@@ -1416,6 +1417,7 @@ namespace dalroren
 
             control_popup_list_items = new SortedList<int, string>();
             control_popup_list_items.Add(-1, "力度");
+            control_popup_list_items.Add(-2, "选择控制器...");
 
             foreach (var kv in item.control_list.Keys)
             {
