@@ -1,7 +1,6 @@
 /*
  * Visual tree helpers of the user guide pages: FindChild looks a named element of type T up below
- * parent (as KScrollView.FindChild does), BoundsTransformTo gives an element's bounds in the
- * coordinates of another element.
+ * parent, BoundsTransformTo gives an element's bounds in the coordinates of another element.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -31,14 +30,11 @@ namespace dalroren
                     {
                         return found;
                     }
-                    // As in KScrollView.FindChild, a T from another control's template is skipped with its
-                    // subtree; the rows a data template makes (the track rows) are searched.
+                    // Unlike KScrollView.FindChild, a T from another control's template is not a match but
+                    // its subtree is still searched (the window's template root Border holds the whole
+                    // window); the rows a data template makes (the track rows) match.
                     FrameworkElement element = child as FrameworkElement;
-                    if (element == null || (element.TemplatedParent != templated_parent && !(element.TemplatedParent is ContentPresenter)))
-                    {
-                        continue;
-                    }
-                    if (element.Name == childName)
+                    if (element != null && (element.TemplatedParent == templated_parent || element.TemplatedParent is ContentPresenter) && element.Name == childName)
                     {
                         return found;
                     }
