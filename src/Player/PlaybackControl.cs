@@ -950,6 +950,11 @@ namespace dalroren.Player
             {
                 player.Volume = volume;
             }
+            else if (midi_track_player_ != null && File.MIDITracks.Any(track => track.TrackID == track_id))
+            {
+                // The MIDI tracks share one player, opened with each track's volume.
+                ResetMIDITrack();
+            }
             else if (audio_file_ != null)
             {
                 audio_file_.SetVolume(track_id, volume);

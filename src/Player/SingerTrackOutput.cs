@@ -29,15 +29,7 @@ namespace dalroren.Player
         {
             if (midiEvent is NoteOnEvent note_on && note_on.Velocity > 0)
             {
-                StereoVolume volume = Volume;
-                // A note's velocity stands for its loudness: the track volume times the mean of
-                // the two sides; a muted track starts no note.
-                if (volume.Mute)
-                {
-                    return;
-                }
-                double gain = volume.Volume * (volume.LeftVolume + volume.RightVolume) / 2;
-                byte velocity = (byte)Math.Max(0, Math.Min(127, Math.Round(note_on.Velocity * gain)));
+                byte velocity = Velocity(note_on.Velocity, Volume);
                 if (velocity == 0)
                 {
                     return;
@@ -57,6 +49,13 @@ namespace dalroren.Player
             }
             MIDIOutput.Get().SendEvent(midiEvent);
             EventSent?.Invoke(this, new MidiEventSentEventArgs(midiEvent));
+        }
+
+        // A note's velocity stands for its loudness: the track volume times the mean of the two
+        // sides; a muted track's notes get velocity 0 and so never start.
+        public static byte Velocity(byte velocity, StereoVolume volume)
+        {
+            return volume.Mute ? (byte)0 : (byte)Math.Max(0, Math.Min(127, Math.Round(velocity * volume.Volume * (volume.LeftVolume + volume.RightVolume) / 2)));
         }
 
         public void TurnAllNotesOff()
