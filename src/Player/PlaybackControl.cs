@@ -662,6 +662,10 @@ namespace dalroren.Player
             }
             foreach (var accompaniment in File.Accompaniments)
             {
+                if (players_ != null && players_.ContainsKey(accompaniment.TrackID))
+                {
+                    players_[accompaniment.TrackID].Volume = accompaniment.MasterVolume;
+                }
                 if (audio_file_ != null)
                 {
                     audio_file_.SetEQ(accompaniment.TrackID, accompaniment.EQProgram);
