@@ -1,11 +1,16 @@
 // Stand-in for Melanchall.DryWetMidi: the Devices namespace's device interfaces, input devices and
-// playback clock. No MIDI device exists here, so InputDevice.GetAll is empty; the clock is real,
-// driven by a System.Threading.Timer.
+// playback clock. No MIDI device exists here, so InputDevice.GetAll is empty, unless the environment
+// variable DALROREN_MIDI_INPUT names a .mid file: then it lists one device, played by that file,
+// which while listening raises the file's events as EventReceived in real time (a Playback of the
+// file, from its start each time listening starts). The clock is real, driven by a
+// System.Threading.Timer.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using Melanchall.DryWetMidi.Core;
+using Melanchall.DryWetMidi.Interaction;
 
 namespace Melanchall.DryWetMidi.Devices
 {
@@ -40,18 +45,17 @@ namespace Melanchall.DryWetMidi.Devices
 
     public sealed class InputDevice : IDisposable
     {
-        private InputDevice(int id, string name)
+        private readonly string path_;
+        private Playback playback_;
+
+        private InputDevice(int id, string name, string path)
         {
             Id = id;
             Name = name;
+            path_ = path;
         }
 
-        // No device exists, so no event is ever received.
-        public event EventHandler<MidiEventReceivedEventArgs> EventReceived
-        {
-            add { }
-            remove { }
-        }
+        public event EventHandler<MidiEventReceivedEventArgs> EventReceived;
 
         public int Id { get; }
 
@@ -59,13 +63,67 @@ namespace Melanchall.DryWetMidi.Devices
 
         public bool IsListeningForEvents { get; private set; }
 
-        public static ICollection<InputDevice> GetAll() => new List<InputDevice>();
+        public static ICollection<InputDevice> GetAll()
+        {
+            var devices = new List<InputDevice>();
+            string path = Environment.GetEnvironmentVariable("DALROREN_MIDI_INPUT");
+            if (File.Exists(path))
+            {
+                devices.Add(new InputDevice(0, Path.GetFileName(path), path));
+            }
+            return devices;
+        }
 
-        public void StartEventsListening() => IsListeningForEvents = true;
+        public void StartEventsListening()
+        {
+            if (playback_ == null)
+            {
+                playback_ = MidiFile.Read(path_).GetPlayback(new Keys(this));
+                playback_.InterruptNotesOnStop = true;
+            }
+            playback_.MoveToTime(new MetricTimeSpan(0));
+            playback_.Start();
+            IsListeningForEvents = true;
+        }
 
-        public void StopEventsListening() => IsListeningForEvents = false;
+        public void StopEventsListening()
+        {
+            playback_?.Stop();
+            IsListeningForEvents = false;
+        }
 
-        public void Dispose() => IsListeningForEvents = false;
+        public void Dispose()
+        {
+            playback_?.Dispose();
+            IsListeningForEvents = false;
+        }
+
+        // The file's playback plays the keys: each event it sends is received from the device.
+        private sealed class Keys : IOutputDevice
+        {
+            private readonly InputDevice device_;
+
+            public Keys(InputDevice device)
+            {
+                device_ = device;
+            }
+
+            public event EventHandler<MidiEventSentEventArgs> EventSent
+            {
+                add { }
+                remove { }
+            }
+
+            public void PrepareForEventsSending()
+            {
+            }
+
+            public void SendEvent(MidiEvent midiEvent) => device_.EventReceived?.Invoke(device_, new MidiEventReceivedEventArgs(midiEvent));
+
+            public void Dispose()
+            {
+            }
+        }
     }
 
     public abstract class TickGenerator : IDisposable
