@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using dalroren.Player;
+using Melanchall.DryWetMidi.Common;
+using Melanchall.DryWetMidi.Core;
+using Xunit;
+
+namespace dalroren.Tests
+{
+    // A project (MusicScoreFile) can't be made under Mono, so the player never plays and the keys
+    // stop at MidiInput, before they become MIDIInputEvents.
+    public class PlaybackControlTests
+    {
+        [Fact]
+        public void MidiInputModeListensToTheChosenKeyboard()
+        {
+            // One quarter note at the default 120 BPM: key 60 pressed, released 0.5 s later.
+            string midi = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".mid");
+            new MidiFile(new TrackChunk(
+                new NoteOnEvent((SevenBitNumber)60, (SevenBitNumber)100),
+                new NoteOffEvent((SevenBitNumber)60, SevenBitNumber.MinValue) { DeltaTime = 96 })).Write(midi);
+            Environment.SetEnvironmentVariable("DALROREN_MIDI_INPUT", midi);
+            var keys = new List<(MidiEvent, TimeSpan)>();
+            var released = new ManualResetEventSlim();
+            var clock = Stopwatch.StartNew();
+            EventHandler<MidiEvent> on_key = (sender, e) =>
+            {
+                keys.Add((e, clock.Elapsed));
+                if (e is NoteOffEvent)
+                {
+                    released.Set();
+                }
+            };
+            // As the device settings choose a keyboard.
+            MidiInput.Get().Input = MidiInput.GetInputDevice(Path.GetFileName(midi));
+            MidiInput.Get().EventReceived += on_key;
+            try
+            {
+                PlaybackControl.Get().IsMidiInputMode = true;
+
+                Assert.True(released.Wait(TimeSpan.FromSeconds(5)));
+                Assert.Equal(2, keys.Count);
+                Assert.Equal(60, (byte)Assert.IsType<NoteOnEvent>(keys[0].Item1).NoteNumber);
+                Assert.InRange((keys[1].Item2 - keys[0].Item2).TotalSeconds, 0.45, 1);
+            }
+            finally
+            {
+                PlaybackControl.Get().IsMidiInputMode = false;
+                MidiInput.Get().EventReceived -= on_key;
+                MidiInput.Get().Input = null;
+                Environment.SetEnvironmentVariable("DALROREN_MIDI_INPUT", null);
+            }
+        }
+    }
+}
