@@ -662,6 +662,10 @@ namespace dalroren.Player
             }
             foreach (var accompaniment in File.Accompaniments)
             {
+                if (players_ != null && players_.ContainsKey(accompaniment.TrackID))
+                {
+                    players_[accompaniment.TrackID].Volume = accompaniment.MasterVolume;
+                }
                 if (audio_file_ != null)
                 {
                     audio_file_.SetEQ(accompaniment.TrackID, accompaniment.EQProgram);
@@ -949,6 +953,11 @@ namespace dalroren.Player
             if (players_.TryGetValue(track_id, out player))
             {
                 player.Volume = volume;
+            }
+            else if (midi_track_player_ != null && File.MIDITracks.Any(track => track.TrackID == track_id))
+            {
+                // The MIDI tracks share one player, opened with each track's volume.
+                ResetMIDITrack();
             }
             else if (audio_file_ != null)
             {
