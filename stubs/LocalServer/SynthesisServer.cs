@@ -1,8 +1,8 @@
 // Stand-in for the synthesis service (vsinger.example: add_picth_line_task,
 // get_picth_line_result, pc_synthetize_task, get_pc_synthetize_result, then the download of the
 // result). A plain renderer: a task is known by the MD5 of the track data sent; its pitch line has
-// one value every 10 ms, the frequency of the note sounding then (0 between notes), and the
-// synthesized file is a 16 kHz mono WAV of sine tones at those frequencies, as long as the notes.
+// one value every 10 ms, the MIDI note number sounding then (0 between notes), and the synthesized
+// file is a 16 kHz mono WAV of sine tones at the frequencies of those note numbers, as long as the notes.
 // Results are finished (2) at once. Errors come as status 0 with a message in "error".
 using Newtonsoft.Json.Linq;
 using System;
@@ -65,12 +65,11 @@ namespace LocalServer
             var line = new double[(int)Math.Ceiling(end / 10)];
             foreach (var note in notes.Where(n => n.Value<int?>("pause") != 1 && n.Value<int?>("ventilate") != 1))
             {
-                double frequency = 440 * Math.Pow(2, (note.Value<double>("pitch") - 69) / 12);
                 int first = (int)(note.Value<double>("startTime") / 10);
                 int last = (int)Math.Ceiling((note.Value<double>("startTime") + note.Value<double>("duration")) / 10);
                 for (int i = first; i < last && i < line.Length; i++)
                 {
-                    line[i] = frequency;
+                    line[i] = note.Value<double>("pitch");
                 }
             }
             return line;
@@ -97,9 +96,9 @@ namespace LocalServer
                 double phase = 0;
                 for (int i = 0; i < samples; i++)
                 {
-                    double frequency = line[i * 100 / sample_rate_];
-                    phase += 2 * Math.PI * frequency / sample_rate_;
-                    writer.Write((short)(frequency > 0 ? 8000 * Math.Sin(phase) : 0));
+                    double tone = line[i * 100 / sample_rate_];
+                    phase += 2 * Math.PI * 440 * Math.Pow(2, (tone - 69) / 12) / sample_rate_;
+                    writer.Write((short)(tone > 0 ? 8000 * Math.Sin(phase) : 0));
                 }
                 writer.Flush();
                 return stream.ToArray();
