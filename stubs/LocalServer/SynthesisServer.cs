@@ -1,8 +1,10 @@
 // Stand-in for the synthesis service (vsinger.example: add_picth_line_task,
 // get_picth_line_result, pc_synthetize_task, get_pc_synthetize_result, then the download of the
 // result). A plain renderer: a task is known by the MD5 of the track data sent; its pitch line has
-// one value every 10 ms, the MIDI note number sounding then (0 between notes), and the synthesized
-// file is a 16 kHz mono WAV of sine tones at the frequencies of those note numbers, as long as the notes.
+// one value every 10 ms, the MIDI note number sounding then (0 between notes): where a note sounds,
+// the value of the pitch_line sent with the notes where it has one above 0, else the note's pitch.
+// The synthesized file is a 16 kHz mono WAV of sine tones at the frequencies of those note numbers,
+// as long as the notes.
 // Results are finished (2) at once. Errors come as status 0 with a message in "error".
 using Newtonsoft.Json.Linq;
 using System;
@@ -22,7 +24,7 @@ namespace LocalServer
         private void AddSynthesisRoutes()
         {
             Route(synthesis_host_, "/v1/makesong/add_picth_line_task", r => NewTask(r, pitch_tasks_, PitchLine));
-            Route(synthesis_host_, "/v1/makesong/pc_synthetize_task", r => NewTask(r, synthesized_, notes => Render(PitchLine(notes))));
+            Route(synthesis_host_, "/v1/makesong/pc_synthetize_task", r => NewTask(r, synthesized_, body => Render(PitchLine(body))));
             Route(synthesis_host_, "/v1/makesong/get_picth_line_result", r =>
             {
                 if (!pitch_tasks_.TryGetValue(r.Query["synthetize_hash"] ?? "", out double[] line))
@@ -47,20 +49,23 @@ namespace LocalServer
             });
         }
 
-        private static Reply NewTask<T>(Received r, Dictionary<string, T> tasks, Func<JArray, T> make)
+        private static Reply NewTask<T>(Received r, Dictionary<string, T> tasks, Func<JObject, T> make)
         {
-            var notes = BodyJson(r)["pitchList"] as JArray;
+            var body = BodyJson(r);
+            var notes = body["pitchList"] as JArray;
             if (notes == null || notes.Count == 0)
             {
                 return SynthesisError("no notes");
             }
             string hash = Md5(r.Body);
-            tasks[hash] = make(notes);
+            tasks[hash] = make(body);
             return Ok(new JObject { { "synthetize_hash", hash } });
         }
 
-        private static double[] PitchLine(JArray notes)
+        private static double[] PitchLine(JObject body)
         {
+            var notes = (JArray)body["pitchList"];
+            var sent = body["pitch_line"] as JArray;
             double end = notes.Max(n => n.Value<double>("startTime") + n.Value<double>("duration"));
             var line = new double[(int)Math.Ceiling(end / 10)];
             foreach (var note in notes.Where(n => n.Value<int?>("pause") != 1 && n.Value<int?>("ventilate") != 1))
@@ -69,7 +74,7 @@ namespace LocalServer
                 int last = (int)Math.Ceiling((note.Value<double>("startTime") + note.Value<double>("duration")) / 10);
                 for (int i = first; i < last && i < line.Length; i++)
                 {
-                    line[i] = note.Value<double>("pitch");
+                    line[i] = sent != null && i < sent.Count && (double)sent[i] > 0 ? (double)sent[i] : note.Value<double>("pitch");
                 }
             }
             return line;
