@@ -1,8 +1,9 @@
 // Stand-in for the accompaniment service of the AI assist mode (assist.example: publist,
 // get_tracker_url, details) and the file download that get_tracker_url names. It serves the
 // accompaniments it holds (AddAccompaniment, or the folder given to Program): the list names each by
-// id, title and the MD5 hash of its file, and details answer one fixed arrangement (90 BPM, 4/4, C)
-// with that hash. Errors come as status 0 with a message in "error".
+// id, title and the MD5 hash of its file, and details answer the details held with it (speed,
+// timesignature "4|4", root, note, starttime, tone, sections of note values "4,8,8,0", tonics of
+// chords "1|1,3,5 5|5,7,2+") with that hash. Errors come as status 0 with a message in "error".
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,17 +17,18 @@ namespace LocalServer
         public string Ext;
         public string Hash;
         public byte[] Data;
+        public JObject Details;
     }
 
     public sealed partial class StandInServer
     {
         public List<Accompaniment> Accompaniments { get; } = new List<Accompaniment>();
 
-        public Accompaniment AddAccompaniment(string title, string ext, byte[] data)
+        public Accompaniment AddAccompaniment(string title, string ext, byte[] data, JObject details)
         {
             lock (lock_)
             {
-                var item = new Accompaniment { ID = Accompaniments.Count + 1, Title = title, Ext = ext, Hash = Md5(data), Data = data };
+                var item = new Accompaniment { ID = Accompaniments.Count + 1, Title = title, Ext = ext, Hash = Md5(data), Data = data, Details = details };
                 Accompaniments.Add(item);
                 return item;
             }
@@ -60,12 +62,7 @@ namespace LocalServer
                 {
                     return AssistError("no such accompaniment");
                 }
-                return Ok(new JObject
-                {
-                    { "speed", 90 }, { "timesignature", "4|4" }, { "root", 60 }, { "note", 4 }, { "hash", item.Hash },
-                    { "wavhash", item.Hash }, { "starttime", 0 }, { "tone", "C" },
-                    { "sections", new JArray("A", "B") }, { "tonics", new JArray("C", "G") }
-                });
+                return Ok(new JObject(item.Details) { ["hash"] = item.Hash, ["wavhash"] = item.Hash });
             });
             RouteFiles(assist, "/v1/file/", AssistFile);
         }

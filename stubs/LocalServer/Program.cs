@@ -1,8 +1,11 @@
 // Stand-in for the program's servers, started on its own: `mono LocalServer.exe PORT [FOLDER]`
-// listens on 127.0.0.1:PORT; the audio files in FOLDER become the accompaniments it serves. Point
+// listens on 127.0.0.1:PORT; each audio file in FOLDER with its details in FILE.json beside it
+// (the fields of the assist details answer) becomes an accompaniment it serves. Point
 // the program at it with DALROREN_SERVER=http://127.0.0.1:PORT.
+using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
+using System.Linq;
 
 namespace LocalServer
 {
@@ -19,9 +22,9 @@ namespace LocalServer
             {
                 if (args.Length > 1)
                 {
-                    foreach (string file in Directory.GetFiles(args[1]))
+                    foreach (string file in Directory.GetFiles(args[1]).Where(f => File.Exists(f + ".json")))
                     {
-                        server.AddAccompaniment(Path.GetFileNameWithoutExtension(file), Path.GetExtension(file).TrimStart('.'), File.ReadAllBytes(file));
+                        server.AddAccompaniment(Path.GetFileNameWithoutExtension(file), Path.GetExtension(file).TrimStart('.'), File.ReadAllBytes(file), JObject.Parse(File.ReadAllText(file + ".json")));
                     }
                 }
                 server.Start(port);

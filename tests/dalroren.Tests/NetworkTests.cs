@@ -121,7 +121,11 @@ namespace dalroren.Tests
         [Fact]
         public async Task TheAssistListDetailsAndDownloadMatchTheHeldAccompaniment()
         {
-            var held = server_.AddAccompaniment("伴奏", "mp3", new byte[] { 9, 8, 7 });
+            var held = server_.AddAccompaniment("伴奏", "mp3", new byte[] { 9, 8, 7 }, new JObject
+            {
+                { "speed", 120 }, { "timesignature", "3|4" }, { "root", 62 }, { "note", 4 }, { "starttime", 1500 }, { "tone", "D" },
+                { "sections", new JArray("4,4,4", "2,4") }, { "tonics", new JArray("1|1,3,5", "5|5,7,2+") }
+            });
             var assist = AIAssist.Get();
 
             var item = (await assist.GetPublistItems()).Single(i => i.ID == held.ID);
@@ -130,7 +134,10 @@ namespace dalroren.Tests
             string path = Path.GetTempFileName();
 
             Assert.Equal(held.Hash, details.MP3Hash);
-            Assert.Equal(4, details.TimeSignature.Numerator);
+            Assert.Equal(3, details.TimeSignature.Numerator);
+            Assert.Equal("D", details.No1KeyName);
+            Assert.Equal(new[] { "4,4,4", "2,4" }, details.Sections);
+            Assert.Equal(new[] { "1|1,3,5", "5|5,7,2+" }, details.Tonics);
             Assert.True(await HttpRequester.DownloadFile(url, path));
             Assert.True(MD5Util.CheckFileMD5(path, item.Hash));
             Assert.Null(await assist.GetTrackerURL(new string('f', 32)));
