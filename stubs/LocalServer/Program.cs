@@ -1,7 +1,8 @@
 // Stand-in for the program's servers, started on its own: `mono LocalServer.exe PORT [FOLDER]`
 // listens on 127.0.0.1:PORT; each audio file in FOLDER with its details in FILE.json beside it
 // (the fields of the assist details answer) becomes an accompaniment it serves. Point
-// the program at it with DALROREN_SERVER=http://127.0.0.1:PORT.
+// the program at it with DALROREN_SERVER=http://127.0.0.1:PORT. With VERSION and INSTALLER after
+// FOLDER it offers the installer file as the update package of that version.
 using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
@@ -15,7 +16,7 @@ namespace LocalServer
         {
             if (args.Length < 1 || !int.TryParse(args[0], out int port))
             {
-                Console.Error.WriteLine("usage: LocalServer PORT [ACCOMPANIMENT_FOLDER]");
+                Console.Error.WriteLine("usage: LocalServer PORT [ACCOMPANIMENT_FOLDER [VERSION INSTALLER]]");
                 return 2;
             }
             using (var server = new StandInServer())
@@ -26,6 +27,10 @@ namespace LocalServer
                     {
                         server.AddAccompaniment(Path.GetFileNameWithoutExtension(file), Path.GetExtension(file).TrimStart('.'), File.ReadAllBytes(file), JObject.Parse(File.ReadAllText(file + ".json")));
                     }
+                }
+                if (args.Length > 3)
+                {
+                    server.SetUpdate(args[2], File.ReadAllBytes(args[3]));
                 }
                 server.Start(port);
                 Console.WriteLine("listening on " + server.Address + "; Enter stops");
