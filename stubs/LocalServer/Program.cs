@@ -2,11 +2,13 @@
 // listens on 127.0.0.1:PORT; each audio file in FOLDER with its details in FILE.json beside it
 // (the fields of the assist details answer) becomes an accompaniment it serves. Point
 // the program at it with DALROREN_SERVER=http://127.0.0.1:PORT. With VERSION and INSTALLER after
-// FOLDER it offers the installer file as the update package of that version.
+// FOLDER it offers the installer file as the update package of that version. Enter stops it; with
+// no input (in the background, input from /dev/null) it runs until it is killed.
 using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 
 namespace LocalServer
 {
@@ -34,7 +36,10 @@ namespace LocalServer
                 }
                 server.Start(port);
                 Console.WriteLine("listening on " + server.Address + "; Enter stops");
-                Console.ReadLine();
+                if (Console.ReadLine() == null)
+                {
+                    Thread.Sleep(Timeout.Infinite);
+                }
             }
             return 0;
         }
