@@ -82,7 +82,8 @@ namespace Microsoft.International.Converters.PinYinConverter
                 p => p.Value.Where(l => l != null).SelectMany(l => l).Distinct().ToList().AsReadOnly());
         }
 
-        // Tone marks become the trailing digit; ü and ê lose their marks, so "lǜ" is "LU4".
+        // Tone marks become the trailing digit; ü is written V as the program's syllables write it, so
+        // "lǜ" is "LV4", and ê loses its mark.
         private static string ToTonedSyllable(string syllable)
         {
             StringBuilder result = new StringBuilder();
@@ -104,7 +105,9 @@ namespace Microsoft.International.Converters.PinYinConverter
                         tone = '4';
                         break;
                     case '\u0302':
+                        break;
                     case '\u0308':
+                        result[result.Length - 1] = 'V';
                         break;
                     default:
                         result.Append(char.ToUpperInvariant(c));
