@@ -33,6 +33,12 @@ namespace dalroren.Tests
         }
 
         [Fact]
+        public void UmlautReadingsAreWrittenWithVAsTheSupportedSyllablesAre()
+        {
+            Assert.Equal("lve", Readings("略"));
+        }
+
+        [Fact]
         public void DashesAndLettersGetNoReading()
         {
             Assert.Equal(" ni  hao", Readings("-你a好"));
