@@ -20,7 +20,8 @@ namespace dalroren
         {
             return new AccompanimentInfo(TrackID, Path, Offset)
             {
-                irrevocable_ = irrevocable_
+                irrevocable_ = irrevocable_,
+                SortIndex = SortIndex
             };
         }
 
@@ -28,7 +29,8 @@ namespace dalroren
         {
             return new AccompanimentInfo(TrackID, path, Offset)
             {
-                irrevocable_ = irrevocable_
+                irrevocable_ = irrevocable_,
+                SortIndex = SortIndex
             };
         }
 

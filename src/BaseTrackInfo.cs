@@ -30,7 +30,7 @@ namespace dalroren
             }
         }
 
-        public int SortIndex { get; private set; }
+        public int SortIndex { get; protected set; }
 
         protected CommonTrackInfo irrevocable_ = new CommonTrackInfo();
 

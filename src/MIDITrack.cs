@@ -29,7 +29,8 @@ namespace dalroren
         {
             return new MIDITrack(Items.ToList(), Keyboard.Clone(), TrackID, Name, Bank, Program, Channel, ControlMap.Clone())
             {
-                irrevocable_ = irrevocable_
+                irrevocable_ = irrevocable_,
+                SortIndex = SortIndex
             };
         }
 
@@ -37,7 +38,8 @@ namespace dalroren
         {
             return new MIDITrack(items, Keyboard.Clone(), TrackID, Name, Bank, Program, Channel, ControlMap.Clone())
             {
-                irrevocable_ = irrevocable_
+                irrevocable_ = irrevocable_,
+                SortIndex = SortIndex
             };
         }
     }

@@ -39,7 +39,8 @@ namespace dalroren
         {
             return new SingerTrack(Tone?.Clone(), items, Keyboard.Clone(), TrackID, Name, Volume.Clone(), AIAssistInfo?.Clone(), SingerInfo?.Clone())
             {
-                irrevocable_ = irrevocable_
+                irrevocable_ = irrevocable_,
+                SortIndex = SortIndex
             };
         }
     }

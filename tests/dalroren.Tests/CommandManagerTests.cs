@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Melanchall.DryWetMidi.Interaction;
 using Xunit;
 
@@ -42,6 +44,19 @@ namespace dalroren.Tests
             Assert.False(manager.CanUndo);
             manager.Redo();
             Assert.Equal(TimeSpan.FromSeconds(2), Assert.Single(manager.CurrentData.Accompaniments).Offset);
+        }
+
+        [Fact]
+        public void TheTrackOrderOutlivesTheNextEdit()
+        {
+            var manager = NewManager();
+            manager.AddAccompaniment("a1", "one.wav");
+            manager.AddAccompaniment("a2", "two.wav");
+            manager.SortTracks(new Dictionary<string, int> { { "a1", 1 }, { "a2", 0 } });
+
+            manager.SetAccompanimentOffset("a1", TimeSpan.FromSeconds(1));
+
+            Assert.Equal(new[] { "a2", "a1" }, manager.CurrentData.AllTracksSorted.Select(t => t.TrackID));
         }
     }
 }
