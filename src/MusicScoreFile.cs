@@ -158,7 +158,7 @@ namespace dalroren
                 }
                 else if (result == KMessageBox.Result.Yes)
                 {
-                    Save();
+                    return Save();
                 }
             }
             return true;
