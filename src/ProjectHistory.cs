@@ -56,7 +56,7 @@ namespace dalroren
             }
             //添加新条目
             DateTime cur_time = DateTime.Now;
-            history.SetValue(cur_time.ToString(), project_file);
+            history.SetValue(cur_time.ToString("o"), project_file);
 
             //应用新键（键唯一，值可重复）
             for (int i = 0; i < Items.Count;)
