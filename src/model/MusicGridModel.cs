@@ -1676,7 +1676,7 @@ namespace dalroren.model
                 if (ori_index == 0)
                     continue;
                 var prevLyricItem = m_tes.GetItemByIndex(ori_index - 1);
-                MoveAfterItem(lastLyricItem, prevLyricItem.ori_rect.Right - lastLyricItem.ori_rect.Left);
+                MoveAfterItem(lastLyricItem, prevLyricItem.current_rect.Right - lastLyricItem.current_rect.Left);
             }
             for (int i = 0; i < lyric_list.Count; i++)
             {
@@ -1702,7 +1702,7 @@ namespace dalroren.model
                 if (ori_index == m_tes.GetCount() - 1)
                     continue;
                 var afterLyricItem = m_tes.GetItemByIndex(ori_index + 1);
-                MoveAfterItem(lastLyricItem, afterLyricItem.ori_rect.Left - lastLyricItem.ori_rect.Right);
+                MoveAfterItem(lastLyricItem, afterLyricItem.current_rect.Left - lastLyricItem.current_rect.Right);
             }
                 for (int i = 0; i < lyric_list.Count; i++)
             {
@@ -1724,7 +1724,7 @@ namespace dalroren.model
             for (int i = 1; i < lyric_list.Count; i++)
             {
                 var li = lyric_list[i];
-                MoveAfterItem(li, left_item.ori_rect.Left - li.ori_rect.Left);
+                MoveAfterItem(li, left_item.current_rect.Left - li.current_rect.Left);
                 Canvas.SetLeft(m_select_list.GetItemByIndex(i).rect, li.current_rect.Left);
             }
             EndMove();
@@ -1742,7 +1742,7 @@ namespace dalroren.model
             for (int i = 1; i < lyric_list.Count; i++)
             {
                 var li = lyric_list[i];
-                MoveAfterItem(li, left_item.ori_rect.Right - li.ori_rect.Right);
+                MoveAfterItem(li, left_item.current_rect.Right - li.current_rect.Right);
                 Canvas.SetLeft(m_select_list.GetItemByIndex(i).rect, li.current_rect.Left);
             }
             EndMove();
