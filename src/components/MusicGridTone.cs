@@ -539,7 +539,7 @@ namespace dalroren.components
             {
                 return 0;
             }
-            return (model.MaxKeys - tone + 0.5) * model.m_editHeight;
+            return (model.MaxKeys - tone + 0.5) * model.MinEditHeight;
         }
 
         private double YToTone(double y) 
@@ -548,7 +548,7 @@ namespace dalroren.components
             {
                 return 0;
             }
-            double tone = model.MaxKeys + 0.5 - y / model.m_editHeight;
+            double tone = model.MaxKeys + 0.5 - y / model.MinEditHeight;
             if (tone < 0)
             {
                 tone = 0;
