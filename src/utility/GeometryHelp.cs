@@ -1,10 +1,11 @@
 /*
  * Reads a drawn path as points: FreshGeometry flattens the geometry into its figures' vertices,
- * GetPathPoints returns them in drawing order, and GetPointsOnPath returns every point where the path
- * crosses a given X. LinePointHelp does the same work for point lists.
+ * GetPathPoints returns them in drawing order (a figure's start X once), and GetPointsOnPath returns
+ * every point where the path crosses a given X. LinePointHelp does the same work for point lists.
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 
@@ -45,7 +46,9 @@ namespace dalroren.utility
             List<Point> points = new List<Point>();
             foreach (var figure in figures_)
             {
-                points.AddRange(figure);
+                // A first segment point at the start point's X is left out, so that X is listed once.
+                points.Add(figure[0]);
+                points.AddRange(figure.Skip(figure.Count > 1 && figure[1].X == figure[0].X ? 2 : 1));
             }
             return points;
         }
