@@ -107,6 +107,7 @@ namespace dalroren.components
 
             if (ellipseList.Count <= 0)
             {
+                geometry_help.FreshGeometry(m_path.Data);
                 if (freshDraw != null)
                 {
                     freshDraw();
