@@ -328,6 +328,7 @@ namespace dalroren
 
             if (item.type == TrackType.MIDI)
             {
+                VolumeCanvas.ResetControlKey((byte)item.select_control);
                 controlSelectButton.Visibility = Visibility.Visible;
                 control_text.Visibility = Visibility.Visible;
                 control_text.Text = "未选择控制器";
