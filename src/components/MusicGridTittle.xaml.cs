@@ -824,14 +824,14 @@ namespace dalroren.components
         private void addSession_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             Point contentClickPosition = menu_location_;
-            long time_of_128 = (long)Math.Round((contentClickPosition.X / (scale_x_ * 3) * times_of_128));
+            long time_of_128 = (long)Math.Round((contentClickPosition.X * hori_scaling / (scale_x_ * 3) * times_of_128));
             model.music_source_file.InsertBarSlice(time_of_128, 1);
         }
 
         private void removeSession_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             Point contentClickPosition = menu_location_;
-            long time_of_128 = (long)Math.Round((contentClickPosition.X / (scale_x_ * 3) * times_of_128));
+            long time_of_128 = (long)Math.Round((contentClickPosition.X * hori_scaling / (scale_x_ * 3) * times_of_128));
             model.music_source_file.DeleteBarSlice(time_of_128, 1);
         }
 
