@@ -1570,7 +1570,7 @@ namespace dalroren
         {
             if (simple && KMessageBox.Show("简谱模式将删除调外音，是否继续？", "提醒", KMessageBox.Button.YesNo) != KMessageBox.Result.Yes)
             {
-                KeyTypeMode.IsChecked = false;
+                KeyTypeMode.IsChecked = true;
                 return;
             }
 
