@@ -343,6 +343,7 @@ namespace dalroren.components
             for (int i = 0; i < s_keys.Count; i++)
             {
                 int track = GetSimpleTrack(i);
+                ((PianoKey)s_keys[i]).track = track;
                 if (track > 127 || track < 0)
                 {
                     ((PianoKey)s_keys[i]).Visibility = System.Windows.Visibility.Hidden;
@@ -397,10 +398,6 @@ namespace dalroren.components
         {
             MIDITrack midi_track = model.GetSelectedTrack() as MIDITrack;
             int track = ((IPianoKey)sender).GetTrack();
-            if(key_type_mode == KeyTypeMode.Simple)
-            {
-                track += (int)base_key_mode - 1;
-            }
             dalroren.Player.MidiPlayback.Get().PlayTrack(midi_track != null ? midi_track.Channel : (byte)0,
                 midi_track != null ? midi_track.Bank: 0, midi_track != null ? midi_track.Program : (byte)0, track, TimeSpan.FromSeconds(1), 127);
         }
