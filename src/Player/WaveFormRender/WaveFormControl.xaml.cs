@@ -3,9 +3,9 @@
  * The user can drag the canvas sideways to set the track's accompaniment offset. RenderFile runs
  * when File is set or when the control first gets a size; it computes waveform points off the UI
  * thread, hands them or the MIDI file to mainCanvas, and places the canvas at the stored offset.
- * Offsets convert to canvas X through GridModel.GetXPos and back through GetLocateTime, both
- * scaled by hori_scaling. Dragging updates the time tip, and releasing the mouse stores the new
- * offset on MusicScoreFile.
+ * Offsets convert to canvas X the way mainCanvas and the track view's ruler map times: GridModel's
+ * position without the score's own zoom, divided by hori_scaling and multiplied by scale_x.
+ * Dragging updates the time tip, and releasing the mouse stores the new offset on MusicScoreFile.
  */
 using Melanchall.DryWetMidi.Interaction;
 using NLog;
@@ -111,6 +111,7 @@ namespace dalroren.Player.WaveFormRender
             Width = ActualWidth / last_scale_x * scale_x;
             mainCanvas.scale_x = scale_x;
             mainCanvas.scale_y = scale_y;
+            Canvas.SetLeft(mainCanvas, Canvas.GetLeft(mainCanvas) / last_scale_x * scale_x);
             TrackSelector.SetScaleX(scale_x);
         }
 
@@ -217,12 +218,12 @@ namespace dalroren.Player.WaveFormRender
                 mainCanvas.GridModel = GridModel;
                 canvas_width = mainCanvas.Update(ActualHeight);
                 // The offset's magnitude is converted and its sign restored afterwards. For
-                // example, -2 s mapping to 200 becomes -200, which is -100 on the canvas with
-                // hori_scaling 2.
+                // example, -2 s mapping to 200 unzoomed becomes -200, which is -100 on the canvas
+                // with hori_scaling 2 and scale_x 1.
                 var offset = MusicScoreFile.GetAccompanimentOffset(TrackID);
                 double offset_x = GridModel.GetXPos((MetricTimeSpan)TimeSpan.FromTicks(Math.Abs(offset.Ticks)));
                 if (offset < TimeSpan.Zero) offset_x = -offset_x;
-                Canvas.SetLeft(mainCanvas, offset_x / hori_scaling);
+                Canvas.SetLeft(mainCanvas, offset_x / GridModel.scale_x_ / hori_scaling * scale_x);
             }
         }
 
@@ -250,7 +251,7 @@ namespace dalroren.Player.WaveFormRender
             var offset = MusicScoreFile.GetAccompanimentOffset(TrackID);
             double offset_x = GridModel.GetXPos((MetricTimeSpan)TimeSpan.FromTicks(Math.Abs(offset.Ticks)));
             if (offset < TimeSpan.Zero) offset_x = -offset_x;
-            Canvas.SetLeft(mainCanvas, offset_x / hori_scaling);
+            Canvas.SetLeft(mainCanvas, offset_x / GridModel.scale_x_ / hori_scaling * scale_x);
         }
 
         private Point start_pt;
@@ -308,9 +309,10 @@ namespace dalroren.Player.WaveFormRender
                 mainCanvas.ReleaseMouseCapture();
                 double left = Canvas.GetLeft(mainCanvas);
                 if (double.IsNaN(left)) left = 0;
-                // The inverse of the placement in RenderFile: a left of -100 with hori_scaling 2
-                // looks up 200, and the time found is negated because left is negative.
-                TimeSpan span = GridModel.GetLocateTime(Math.Abs(left * hori_scaling));
+                // The inverse of the placement in RenderFile: a left of -100 with hori_scaling 2 and
+                // scale_x 1 looks up 200 unzoomed, and the time found is negated because left is
+                // negative.
+                TimeSpan span = GridModel.GetLocateTimeWithoutScale(Math.Abs(left * hori_scaling / scale_x));
                 if (left < 0) span = TimeSpan.Zero - span;
                 MusicScoreFile?.SetAccompanimentOffset(TrackID, span);
 
@@ -328,7 +330,7 @@ namespace dalroren.Player.WaveFormRender
             double left = Canvas.GetLeft(mainCanvas);
             double tips_left = left + 6;
             if (double.IsNaN(left)) left = 0;
-            TimeSpan span = GridModel.GetLocateTime(Math.Abs(left * hori_scaling));
+            TimeSpan span = GridModel.GetLocateTimeWithoutScale(Math.Abs(left * hori_scaling / scale_x));
             // mm is the minutes component, so hours are not shown. The custom format drops the
             // sign of a negative span, which is why a '-' is added below.
             string tips_text = span.ToString(@"mm\:ss\.fff");
