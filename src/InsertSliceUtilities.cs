@@ -168,8 +168,10 @@ namespace dalroren
 
             // Only Items and Volume are shifted. Tone, assist info and singer info are cloned with
             // a null check, but Keyboard is cloned without one, so a track must have a keyboard.
-            // ID and name are carried over.
-            return new SingerTrack((track.Tone == null) ? null : track.Tone.Clone(), track.Items.InsertSlice(start, duration, out item_changed), track.Keyboard.Clone(), track.TrackID, track.Name, track.Volume.InsertSlice(start, duration, out volume_changed), track.AIAssistInfo?.Clone(), track.SingerInfo?.Clone());
+            // ID, name and sort index are carried over.
+            var ret = new SingerTrack((track.Tone == null) ? null : track.Tone.Clone(), track.Items.InsertSlice(start, duration, out item_changed), track.Keyboard.Clone(), track.TrackID, track.Name, track.Volume.InsertSlice(start, duration, out volume_changed), track.AIAssistInfo?.Clone(), track.SingerInfo?.Clone());
+            ret.SetSortIndex(track.SortIndex);
+            return ret;
         }
 
         /// <summary>
@@ -187,8 +189,10 @@ namespace dalroren
             control_changed = false;
 
             // Notes and controller curves are shifted and the keyboard is cloned, while bank,
-            // program and channel are copied as they are.
-            return new MIDITrack(track.Items.InsertSlice(start, duration, out item_changed), track.Keyboard.Clone(), track.TrackID, track.Name, track.Bank, track.Program, track.Channel, track.ControlMap.InsertSlice(start, duration, out control_changed));
+            // program, channel and sort index are copied as they are.
+            var ret = new MIDITrack(track.Items.InsertSlice(start, duration, out item_changed), track.Keyboard.Clone(), track.TrackID, track.Name, track.Bank, track.Program, track.Channel, track.ControlMap.InsertSlice(start, duration, out control_changed));
+            ret.SetSortIndex(track.SortIndex);
+            return ret;
         }
 
         /// <summary>
