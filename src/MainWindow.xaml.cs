@@ -328,6 +328,7 @@ namespace dalroren
 
             if (item.type == TrackType.MIDI)
             {
+                VolumeCanvas.ResetControlKey((byte)item.select_control);
                 controlSelectButton.Visibility = Visibility.Visible;
                 control_text.Visibility = Visibility.Visible;
                 control_text.Text = "未选择控制器";
@@ -1571,7 +1572,7 @@ namespace dalroren
         {
             if (simple && KMessageBox.Show("简谱模式将删除调外音，是否继续？", "提醒", KMessageBox.Button.YesNo) != KMessageBox.Result.Yes)
             {
-                KeyTypeMode.IsChecked = false;
+                KeyTypeMode.IsChecked = true;
                 return;
             }
 
