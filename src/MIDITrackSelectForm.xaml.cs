@@ -1,12 +1,11 @@
 /*
  * Asks which track of a MIDI file with several note tracks to load. It lists each track's name
- * and note count; OK (or a double click) sets SelectedNum to the chosen track's index, while
+ * and note count; OK sets SelectedNum to the chosen track's index, while
  * closing the form leaves it at -1.
  */
 using dalroren.CommonControl;
 using System.Collections.Generic;
 using System.Windows;
-using System.Windows.Input;
 
 namespace dalroren
 {
@@ -41,14 +40,6 @@ namespace dalroren
                 return;
             }
             DialogResult = true;
-        }
-
-        private void track_list_MouseDoubleClick(object sender, MouseButtonEventArgs e)
-        {
-            if (track_list.SelectedIndex >= 0)
-            {
-                OnOkButtonClick(sender, e);
-            }
         }
     }
 }

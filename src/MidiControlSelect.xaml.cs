@@ -6,7 +6,6 @@ using dalroren.CommonControl;
 using dalroren.MidiControl;
 using System.Collections.Generic;
 using System.Windows;
-using System.Windows.Input;
 
 namespace dalroren
 {
@@ -31,13 +30,6 @@ namespace dalroren
                     control_list.SelectedIndex = types_.Count - 1;
                 }
             }
-            Loaded += (s, e) =>
-            {
-                if (control_list.SelectedItem != null)
-                {
-                    control_list.ScrollIntoView(control_list.SelectedItem);
-                }
-            };
         }
 
         private void OnOkButtonClick(object sender, RoutedEventArgs e)
@@ -48,14 +40,6 @@ namespace dalroren
             }
             select_type = types_[control_list.SelectedIndex];
             DialogResult = true;
-        }
-
-        private void control_list_MouseDoubleClick(object sender, MouseButtonEventArgs e)
-        {
-            if (control_list.SelectedIndex >= 0)
-            {
-                OnOkButtonClick(sender, e);
-            }
         }
     }
 }

@@ -6,7 +6,6 @@
 using dalroren.CommonControl;
 using dalroren.Player;
 using System.Windows;
-using System.Windows.Input;
 
 namespace dalroren.components
 {
@@ -36,14 +35,6 @@ namespace dalroren.components
             }
             select_value = (string)program_list.SelectedItem;
             DialogResult = true;
-        }
-
-        private void program_list_MouseDoubleClick(object sender, MouseButtonEventArgs e)
-        {
-            if (program_list.SelectedItem != null)
-            {
-                OnOkButtonClick(sender, e);
-            }
         }
     }
 }

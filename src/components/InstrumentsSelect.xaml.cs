@@ -9,7 +9,6 @@ using dalroren.CommonControl;
 using dalroren.Instruments;
 using dalroren.model;
 using System.Windows;
-using System.Windows.Input;
 
 namespace dalroren.components
 {
@@ -75,14 +74,6 @@ namespace dalroren.components
                 }
             }
             DialogResult = true;
-        }
-
-        private void instrument_list_MouseDoubleClick(object sender, MouseButtonEventArgs e)
-        {
-            if (instrument_list.SelectedIndex >= 0)
-            {
-                OnOkButtonClick(sender, e);
-            }
         }
     }
 }
