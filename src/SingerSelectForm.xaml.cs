@@ -22,7 +22,7 @@ namespace dalroren
     {
         private AudioPlayback Player;
 
-        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+        private static readonly new Logger Logger = LogManager.GetCurrentClassLogger();
 
         public static readonly DependencyProperty SelectedNameProperty = DependencyProperty.Register(
            "SelectedName", typeof(string), typeof(SingerSelectForm), new PropertyMetadata("ycysinger"));

@@ -14,6 +14,8 @@ namespace dalroren.CommonControl
 {
     public class KForm : Window
     {
+        protected static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
+
         public static readonly DependencyProperty OkButtonContentProperty = DependencyProperty.Register("OkButtonContent",
                                                                                                         typeof(string),
                                                                                                         typeof(KForm),
