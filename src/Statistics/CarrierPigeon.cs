@@ -129,9 +129,9 @@ namespace dalroren.Statistics
         /// On success the key counts as valid and the next refresh is set two hours ahead. On
         /// failure the next attempt is set ten seconds ahead.
         /// </summary>
-        private async void RefreshKey(object sender, DoWorkEventArgs e)
+        private void RefreshKey(object sender, DoWorkEventArgs e)
         {
-            bool t = await protocol_.RequestKey();
+            bool t = protocol_.RequestKey().Result;
             if (t)
             {
                 keyRefreshInterval_ = 7200000;
