@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Threading;
 using dalroren.Base;
 using dalroren.glob;
 using dalroren.network;
@@ -153,19 +155,28 @@ namespace dalroren.Tests
         }
 
         [Fact]
-        public async Task StatisticsWaitForAKeyTheStandInRefuses()
+        public void StatisticsPostNothingAndAskForTheKeyAgainSoonAfterTheStandInRefusesIt()
         {
             var service = StatisticsService.GetInstance();
+            var frame = new DispatcherFrame();
+            var dispatcher = Dispatcher.CurrentDispatcher;
+            Func<int> key_requests = () => server_.Requests.Count(r => r.Path == "/v2/gen" && r.Query["s"] != null && r.Query["sign"] != null);
 
             Assert.True(service.Init());
             Assert.True(service.Post(StatisticsID.ParaModeClick, "点击", "调参模式", "音频编辑"));
-            for (int i = 0; i < 50 && !server_.Requests.Any(r => r.Path == "/v2/gen"); i++)
+            _ = Task.Run(() =>
             {
-                await Task.Delay(100);
-            }
+                for (int i = 0; i < 150 && key_requests() < 2; i++)
+                {
+                    Thread.Sleep(100);
+                }
+                dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => frame.Continue = false));
+            });
+            // The statistics timers tick on the dispatcher of the thread that started them, as on the UI thread.
+            Dispatcher.PushFrame(frame);
             service.Quit();
 
-            Assert.Contains(server_.Requests, r => r.Path == "/v2/gen" && r.Query["s"] != null && r.Query["sign"] != null);
+            Assert.Equal(2, key_requests());
             Assert.DoesNotContain(server_.Requests, r => r.Path == "/v2/post");
         }
     }
