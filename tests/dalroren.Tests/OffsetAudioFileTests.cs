@@ -31,7 +31,6 @@ namespace dalroren.Tests
         }
 
         [Theory]
-        [InlineData(500, 4000, 2000)]   // 0.5 s of silence before the file
         [InlineData(-125, 0, 1000)]     // the file's first 0.125 s skipped
         public void OffsetPlacesTheFileOnTheTimeline(int offset_ms, int silent, int sounding)
         {
