@@ -32,7 +32,7 @@ namespace dalroren
 
         public int SortIndex { get; protected set; }
 
-        protected CommonTrackInfo irrevocable_ = new CommonTrackInfo();
+        protected internal CommonTrackInfo irrevocable_ = new CommonTrackInfo();
 
         public BaseTrackInfo(TrackType type, string id, string name)
         {

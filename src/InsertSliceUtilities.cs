@@ -168,9 +168,10 @@ namespace dalroren
 
             // Only Items and Volume are shifted. Tone, assist info and singer info are cloned with
             // a null check, but Keyboard is cloned without one, so a track must have a keyboard.
-            // ID, name and sort index are carried over.
+            // ID, name and sort index are carried over, and volume and EQ are shared as the clones share them.
             var ret = new SingerTrack((track.Tone == null) ? null : track.Tone.Clone(), track.Items.InsertSlice(start, duration, out item_changed), track.Keyboard.Clone(), track.TrackID, track.Name, track.Volume.InsertSlice(start, duration, out volume_changed), track.AIAssistInfo?.Clone(), track.SingerInfo?.Clone());
             ret.SetSortIndex(track.SortIndex);
+            ret.irrevocable_ = track.irrevocable_;
             return ret;
         }
 
@@ -189,9 +190,10 @@ namespace dalroren
             control_changed = false;
 
             // Notes and controller curves are shifted and the keyboard is cloned, while bank,
-            // program, channel and sort index are copied as they are.
+            // program, channel and sort index are copied as they are, and volume and EQ shared as the clones share them.
             var ret = new MIDITrack(track.Items.InsertSlice(start, duration, out item_changed), track.Keyboard.Clone(), track.TrackID, track.Name, track.Bank, track.Program, track.Channel, track.ControlMap.InsertSlice(start, duration, out control_changed));
             ret.SetSortIndex(track.SortIndex);
+            ret.irrevocable_ = track.irrevocable_;
             return ret;
         }
 

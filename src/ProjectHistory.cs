@@ -21,7 +21,7 @@ namespace dalroren
         }
         public string LastProject { get; private set; }
 
-        static readonly int MaxItems = 5;
+        const int MaxItems = 5;
         public void AddItem(string project_file)
         {
             LastProject = project_file;

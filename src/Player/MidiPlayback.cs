@@ -55,9 +55,10 @@ namespace dalroren.Player
         public MidiPlayer OpenMIDITracks(MIDITrackList tracks, TempoMap tempo_map, string player_id)
         {
             // The tracks share one player, so each track's volume and mute are applied to its own
-            // notes here, as SingerTrackOutput applies a player's; a note they silence is left out.
+            // notes here, as SingerTrackOutput applies a player's; a note they silence keeps its time
+            // with velocity 0, which the output never starts.
             var timed_objects = tracks.SelectMany(track => TrackObjects(track, (FourBitNumber)track.Channel)
-                .Where(o => !(o is Note note) || (note.Velocity = (SevenBitNumber)SingerTrackOutput.Velocity(note.Velocity, track.MasterVolume)) > 0)).ToList();
+                .Select(o => { if (o is Note note) note.Velocity = (SevenBitNumber)SingerTrackOutput.Velocity(note.Velocity, track.MasterVolume); return o; })).ToList();
             return Open(timed_objects, tempo_map, TimeSpan.Zero, TrackType.MIDI, player_id);
         }
 

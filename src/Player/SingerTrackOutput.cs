@@ -44,7 +44,10 @@ namespace dalroren.Player
             {
                 lock (lock_)
                 {
-                    sounding_.Remove((note_off.Channel, note_off.NoteNumber));
+                    if (!sounding_.Remove((note_off.Channel, note_off.NoteNumber)))
+                    {
+                        return;
+                    }
                 }
             }
             MIDIOutput.Get().SendEvent(midiEvent);

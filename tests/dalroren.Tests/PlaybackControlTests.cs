@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using dalroren.Player;
 using Melanchall.DryWetMidi.Common;
@@ -10,10 +11,10 @@ using Xunit;
 
 namespace dalroren.Tests
 {
-    // A project (MusicScoreFile) can't be made under Mono, so the player never plays and the keys
-    // stop at MidiInput, before they become MIDIInputEvents.
     public class PlaybackControlTests
     {
+        // A project (MusicScoreFile) can't be made under Mono, so the player never plays and the keys
+        // stop at MidiInput, before they become MIDIInputEvents.
         [Fact]
         public void MidiInputModeListensToTheChosenKeyboard()
         {
@@ -52,6 +53,33 @@ namespace dalroren.Tests
                 MidiInput.Get().EventReceived -= on_key;
                 MidiInput.Get().Input = null;
                 Environment.SetEnvironmentVariable("DALROREN_MIDI_INPUT", null);
+            }
+        }
+
+        [Fact]
+        public void AMutedAccompanimentReleasesNoNoteItNeverStarted()
+        {
+            // Key 60 on channel 0 for 0.5 s, the key a MIDI track on channel 0 may be holding.
+            string midi = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".mid");
+            new MidiFile(new TrackChunk(
+                new NoteOnEvent((SevenBitNumber)60, (SevenBitNumber)100),
+                new NoteOffEvent((SevenBitNumber)60, SevenBitNumber.MinValue) { DeltaTime = 96 })).Write(midi);
+            var player = MidiPlayback.Get().OpenAccompaniment(midi, TimeSpan.Zero, "accompaniment");
+            var sent = new List<MidiEvent>();
+            var finished = new ManualResetEventSlim();
+            player.Player.OutputDevice.EventSent += (sender, e) => sent.Add(e.Event);
+            player.Player.Finished += (sender, e) => finished.Set();
+            try
+            {
+                player.Volume = new StereoVolume { Mute = true };
+                player.Play();
+
+                Assert.True(finished.Wait(TimeSpan.FromSeconds(5)));
+                Assert.Empty(sent.OfType<NoteEvent>());
+            }
+            finally
+            {
+                player.Dispose();
             }
         }
     }
