@@ -36,8 +36,8 @@ namespace dalroren.CommonControl
         private Regex input_validator_;
 
         /// <summary>
-        /// Set once typed text has been parsed into Value; LostFocus raises ValueChanged only while
-        /// it is true.
+        /// Set once the text matches the full pattern; LostFocus parses it into Value and raises
+        /// ValueChanged only while it is true.
         /// </summary>
         private bool value_changed_ = false;
 
@@ -74,7 +74,7 @@ namespace dalroren.CommonControl
             }
             else
             {
-                text_validator_ = new Regex(pattern + "\\d+.\\d{" + Decimal.ToString() + "}$");
+                text_validator_ = new Regex(pattern + "\\d+\\.\\d{" + Decimal.ToString() + "}$");
                 input_validator_ = new Regex(pattern + "\\d*(\\.\\d{0," + Decimal.ToString() + "})?$");
             }
            
@@ -106,6 +106,7 @@ namespace dalroren.CommonControl
             if (input_validator_.IsMatch(tb.Text))
             {
                 // LostFocusでの処理と被るためelseを使う
+                value_changed_ = true;
             }
             else
             {
@@ -165,11 +166,11 @@ namespace dalroren.CommonControl
             string text = "";
             // With no decimals, the invariant G format prints a whole number, so 42.0 becomes 42.
             // Otherwise F with Decimal digits pads the fraction, so with Decimal 2, 3.1 becomes
-            // 3.10, using the current culture's separator.
+            // 3.10, using a dot as the separator.
             if (Decimal == 0){
                 text = ((decimal)num).ToString("G", CultureInfo.InvariantCulture);
             } else {
-                text = num.ToString("F" + ((decimal)Decimal).ToString("G"));
+                text = num.ToString("F" + ((decimal)Decimal).ToString("G"), CultureInfo.InvariantCulture);
             }
             
             // Skipping an unchanged text avoids raising TextChanged again, which would re-enter
@@ -255,7 +256,7 @@ namespace dalroren.CommonControl
                 }
                 else
                 {
-                    text_validator_ = new Regex(pattern + "\\d+.\\d{" + value.ToString() + "}$");
+                    text_validator_ = new Regex(pattern + "\\d+\\.\\d{" + value.ToString() + "}$");
                     input_validator_ = new Regex(pattern + "\\d*(\\.\\d{0," + value.ToString() + "})?$");
                 }
             }
@@ -304,7 +305,7 @@ namespace dalroren.CommonControl
             }
             try
             {
-                Value = Math.Round(Convert.ToDouble(tb.Text), Decimal);
+                Value = Math.Round(Convert.ToDouble(tb.Text, CultureInfo.InvariantCulture), Decimal);
 
 
             }
