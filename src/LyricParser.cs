@@ -187,7 +187,8 @@ namespace dalroren
             string text = String.Empty;
             for (int i = 0; i < translationLyrics_.Count; i++)
             {
-                if (lyricType == translationLyrics_[i].first)
+                if (lyricType.first == translationLyrics_[i].first.first
+                    && lyricType.second == translationLyrics_[i].first.second)
                 {
                     if (line >= 0 && line < translationLyrics_[i].second.Count)
                         text = translationLyrics_[i].second[line].GetText();
