@@ -60,6 +60,7 @@ namespace dalroren
         {
             lyricUnits_.Clear();
             content_ = line;
+            text_ = string.Empty;
             return ParseWord(line);
         }
 
@@ -97,6 +98,7 @@ namespace dalroren
         {
             lyricUnits_.Clear();
             content_ = line;
+            text_ = string.Empty;
 
             Match match = Regex.Match(line, lrcLineRegex_);
             if (match != null && match.Success)
