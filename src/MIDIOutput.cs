@@ -29,8 +29,9 @@ namespace Player
                 {
                     return new FluidsynthOutput(sound_font, audio_driver);
                 }
-                catch (System.Exception)
+                catch (System.Exception e)
                 {
+                    NLog.LogManager.GetCurrentClassLogger().Error(e);
                 }
             }
 
@@ -138,6 +139,7 @@ namespace Player
                 if (output_ != null)
                 {// Remove event handlers
                     output_.EventSent -= OnEventSend;
+                    output_.Dispose();
                     output_ = null;
                 }
             }
