@@ -424,7 +424,7 @@ namespace dalroren
                 id = Grid.model.m_tes.singer_list.Values[index].id;
                 index = (index + 1) % total;
             }
-            while (CurrentTrackID != id); //Loop until peek next
+            while (CurrentTrackID != id && index != 0); //Loop until peek next
 
             Grid.model.SelectSinger(Grid.model.m_tes.singer_list.Values[index].id);
 
@@ -1154,7 +1154,9 @@ namespace dalroren
                 dispatcher.Invoke(async () => {
                     if(success)
                     {
-                        string exp_temp_file = System.IO.Path.ChangeExtension(System.IO.Path.GetTempFileName(), ".mp3");
+                        string reserved_temp_file = System.IO.Path.GetTempFileName();
+                        try { System.IO.File.Delete(reserved_temp_file); } catch (IOException) { }
+                        string exp_temp_file = System.IO.Path.ChangeExtension(reserved_temp_file, ".mp3");
                         GlobalTips.Get().UpdateTips("正在发布作品，请稍候...");
                         ulong task_id = GlobalTips.Get().IncreaseTask();
                         if (!await PlaybackControl.Get().AsyncMixAllChannelFile(exp_temp_file, AudioFileMixer.OutputType.MP3, cancellation, (bool async_mix_result)=> {
@@ -1179,6 +1181,7 @@ namespace dalroren
 
                                     //带上传提示
                                     string fid = await uploader_.UploadFileWithWaitingTips(UserManager.Get().GetCurrentUser(), "vsingeraudio", ufi);
+                                    try { System.IO.File.Delete(exp_temp_file); } catch (IOException) { }
                                     if (GlobalTips.Get().IsTaskCancelled(task_id))
                                     {
                                         GlobalTips.Get().ForceClose();
@@ -1550,7 +1553,10 @@ namespace dalroren
                 File.SetKeyboard(File.SingerTracks.FirstOrDefault().TrackID, keyboard);
 
                 //修改曲调、拍号，由现有的逻辑来保证，这里总是在第一个音轨加设置
+                newSetting = newSetting.Clone();
+                newSetting.No1KeyName = aiMusicMakerForm.FileDetails.No1KeyName;
                 newSetting.Denominator = aiMusicMakerForm.FileDetails.Denominator;
+                File.SetProjectSetting(newSetting);
 
                 long startTime = TimeConverter.ConvertFrom((MetricTimeSpan)aiMusicMakerForm.FileDetails.StartTime, File.TempoMap);
                 File.SetAIAssistInfo(File.SingerTracks.FirstOrDefault().TrackID, new AIAssistInfo(startTime, aiMusicMakerForm.FileDetails.No1KeyName, aiMusicMakerForm.FileDetails.Tonics, aiMusicMakerForm.FileDetails.Sections));
@@ -1574,7 +1580,7 @@ namespace dalroren
         {
             var singer = Grid.model.GetSelectedSinger();
             // 参数 
-            if (is_param && singer.type == TrackType.Singer)
+            if (is_param && singer != null && singer.type == TrackType.Singer)
             {
                 //验证有效性
                 if (!Grid.model.VerifyValidity(true))
