@@ -67,7 +67,14 @@ namespace Player
             {
                 try
                 {
-                    return InputDevice.GetAll().FirstOrDefault(d => d.Name == device_name);
+                    var devices = InputDevice.GetAll().ToList();
+                    var found = devices.FirstOrDefault(d => d.Name == device_name);
+                    foreach (var d in devices)
+                    {
+                        if (d != found)
+                            d.Dispose();
+                    }
+                    return found;
                 }
                 catch (System.Exception)
                 {
@@ -96,6 +103,8 @@ namespace Player
                 {
                     if (input_.IsListeningForEvents)
                         input_.StopEventsListening();
+                    input_.EventReceived -= OnEventReceived;
+                    input_.Dispose();
                 }
 
                 input_ = null;

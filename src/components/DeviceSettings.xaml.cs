@@ -36,6 +36,7 @@ namespace dalroren.components
             foreach (var item in InputDevice.GetAll())
             {
                 midi_input_.Add(item.Name);
+                item.Dispose();
             }
             for (int i = 0; i < NAudio.Wave.WaveOut.DeviceCount; i ++)
             {
