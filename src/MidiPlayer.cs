@@ -165,7 +165,7 @@ namespace Player
         public TimeSpan GetCurrentTime()
         {
             if (Player == null) return TimeSpan.Zero;
-            return (TimeSpan)(MetricTimeSpan)Player.GetCurrentTime(TimeSpanType.Metric);
+            return (TimeSpan)(MetricTimeSpan)Player.GetCurrentTime(TimeSpanType.Metric) - Offset;
         }
 
         public TimeSpan GetTotalTime()
