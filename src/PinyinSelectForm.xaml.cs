@@ -97,6 +97,8 @@ namespace dalroren
             if (!SupportPinYin.IsPinyinSupported(textBox.Text))
             {
                 KMessageBox.Show("不支持该发音，请修改拼音后再试");
+                textBox.Focus();
+                textBox.SelectAll();
                 return;
             }
             this.DialogResult = true;
