@@ -186,7 +186,8 @@ namespace dalroren.Player
             // playing.
             if (playbackDevice != null && source_ != null && playbackDevice.PlaybackState != PlaybackState.Playing)
             {
-                playbackDevice.Stop();
+                if (playbackDevice.PlaybackState != PlaybackState.Paused)
+                    playbackDevice.Stop();
                 playbackDevice.Play();
             }
         }
@@ -197,8 +198,8 @@ namespace dalroren.Player
         /// </summary>
         public void Pause()
         {
-            // Makes the same call as Stop and leaves source_ untouched.
-            playbackDevice?.Stop();
+            // Pauses the device and leaves source_ untouched.
+            playbackDevice?.Pause();
         }
 
 
