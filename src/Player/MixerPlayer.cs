@@ -124,16 +124,18 @@ namespace dalroren.Player
         /// </returns>
         public bool AddMixerInput(string id, string path, out string error_msg)
         {
+            AudioFileReader source = null;
+            TrackInput track_input = null;
             try
             {
                 error_msg = string.Empty;
                 // 打开文件
-                var source = new AudioFileReader(path);
+                source = new AudioFileReader(path);
                 if (source == null)
                     return false;
                 // Every track is converted to stereo at the fixed SampleRate. That is why the
                 // first track's format can serve as the mixer's WaveFormat for all later tracks.
-                var track_input = new TrackInput(source,SampleRate);
+                track_input = new TrackInput(source,SampleRate);
                 if (WaveFormat == null)
                     WaveFormat = track_input.WaveFormat;
 
@@ -153,6 +155,8 @@ namespace dalroren.Player
             {
                 error_msg = e.Message;
                 Logger.Error(e);
+                track_input?.Dispose();
+                source?.Dispose();
                 return false;
             }
         }
@@ -164,6 +168,9 @@ namespace dalroren.Player
         {
             lock(sources_)
             {
+                TrackInput removed;
+                if (sources_.TryGetValue(id, out removed))
+                    removed?.Dispose();
                 sources_.Remove(id);
                 // Duration is rebuilt from the remaining tracks and becomes zero when none remain.
                 // An id that is not present leaves the table unchanged.
