@@ -136,6 +136,13 @@ namespace dalroren.Player
             get { return file_; }
             set
             {
+                if (file_ != null)
+                {
+                    file_.DataChangedEvent -= OnDataChanged;
+                    file_.TrackVolumeChangedEvent -= OnTrackVolumeChanged;
+                    file_.TrackEQChangedEvent -= OnTrackEQChanged;
+                    file_.SettingsChangedEvent -= OnProjectSetting;
+                }
                 file_ = value;
                 if (file_ != null)
                 {
@@ -520,20 +527,42 @@ namespace dalroren.Player
   
             Task.Factory.StartNew(() =>
             {
-                return mixer.Mix(audio_file, out_path,
-                    (double progress) =>
-                    {
-                        dispatcher_.Invoke(() => {
-                            if (cancellation.IsCancellationRequested)
-                            {
-                                return;
-                            }
-                            if (progress >= 1)
-                            {
-                                callback?.Invoke(true);
-                            }
-                        });
-                    }, cancellation.Token);
+                bool result = false;
+                try
+                {
+                    result = mixer.Mix(audio_file, out_path,
+                        (double progress) =>
+                        {
+                            dispatcher_.Invoke(() => {
+                                if (cancellation.IsCancellationRequested)
+                                {
+                                    return;
+                                }
+                                if (progress >= 1)
+                                {
+                                    callback?.Invoke(true);
+                                }
+                            });
+                        }, cancellation.Token);
+                }
+                catch (Exception e)
+                {
+                    Logger.Error(e);
+                }
+                finally
+                {
+                    audio_file.Dispose();
+                }
+                if (!result)
+                {
+                    dispatcher_.Invoke(() => {
+                        if (!cancellation.IsCancellationRequested)
+                        {
+                            callback?.Invoke(false);
+                        }
+                    });
+                }
+                return result;
             });
             return true;
         }
@@ -615,11 +644,20 @@ namespace dalroren.Player
                 audio_file = MixerFile.CreateMixerFile(sound_files, true);
                 if (audio_file == null)
                 {
+                    foreach (var player in players.Values)
+                    {
+                        player?.Dispose();
+                    }
                     return false;
                 }
                 AudioPlayback wav_track_player = new AudioPlayback();
                 if (!wav_track_player.Load(audio_file))
                 {
+                    audio_file.Dispose();
+                    foreach (var player in players.Values)
+                    {
+                        player?.Dispose();
+                    }
                     return false;
                 }
                 players.Add(mixer_file_player_id, wav_track_player);
