@@ -98,7 +98,8 @@ namespace dalroren.Player
             timer_.Tick += OnTimer;
             timer_.Start();
 
-            ((IVstPluginCommands10)Vst.Commands).EditorOpen(plugin_parent_.Handle);
+            if (plugin_parent_ != null)
+                ((IVstPluginCommands10)Vst.Commands).EditorOpen(plugin_parent_.Handle);
         }
 
         /// <summary>
