@@ -156,8 +156,8 @@ namespace dalroren.Player
                 using (StreamReader reader = new StreamReader(fileStream, Encoding.UTF8))
                 {
                     // The whole file is read as UTF-8 text and handed to DeserializeParameters.
-                    // That method returns false on empty text, on unparsable JSON or on a matching
-                    // parameter without a value.
+                    // That method returns false on empty text, on unparsable JSON, on a missing
+                    // parameter entry or on a matching parameter without a value.
                     if (!Plugin.DeserializeParameters(reader.ReadToEnd()))
                     {
                         MessageBox.Show("加载失败!", "错误,无法解析配置!");

@@ -299,8 +299,15 @@ namespace dalroren.Player
             {
                 // Entries are looked up by index and applied only when the trimmed name matches
                 // the plug-in's name for that index. A mismatch skips that parameter and goes on,
-                // while a matching entry without a numeric Value stops the load with false.
+                // while a missing entry or a matching entry without a numeric Value stops the load
+                // with false.
                 JToken obj = root.Value<JToken>(i.ToString());
+                if (obj == null)
+                {
+                    vst_.PluginCommandStub.Commands.MainsChanged(false);
+                    Logger.Error("记载插件配置失败! 参数:" + str);
+                    return false;
+                }
                 var name = vst_.PluginCommandStub.Commands.GetParameterName(i).Trim();
                 var newName = obj.Value<string>("Name").Trim();
                 if (name == newName)
@@ -312,6 +319,7 @@ namespace dalroren.Player
                     }
                     else
                     {
+                        vst_.PluginCommandStub.Commands.MainsChanged(false);
                         Logger.Error("记载插件配置失败! 参数:" + str);
                         return false;
                     }
@@ -453,23 +461,29 @@ namespace dalroren.Player
                 return read;
             }
 
-            // Separate input and output buffers sized to this read are created on each call and
-            // released at its end.
-            using (VstAudioBufferManager vstAudioBufferManager = new VstAudioBufferManager(WaveFormat.Channels, frameCount))
+            // Separate input and output buffers, at most 1024 frames each, are created for each
+            // block of this read and released at its end.
+            for (int frameStart = 0; frameStart < frameCount; frameStart += 1024)
             {
-                using (VstAudioBufferManager vstAudioBufferManager2 = new VstAudioBufferManager(WaveFormat.Channels, frameCount))
+                int frames = Math.Min(1024, frameCount - frameStart);
+                int blockOffset = offset + frameStart * WaveFormat.Channels;
+                int blockSamples = frames * WaveFormat.Channels;
+                using (VstAudioBufferManager vstAudioBufferManager = new VstAudioBufferManager(WaveFormat.Channels, frames))
                 {
-                    VstAudioBuffer[] input = vstAudioBufferManager.Buffers.ToArray();
-                    VstAudioBuffer[] output = vstAudioBufferManager2.Buffers.ToArray();
-                    CpoyToVstBuffer(buffer, offset, read, input);
+                    using (VstAudioBufferManager vstAudioBufferManager2 = new VstAudioBufferManager(WaveFormat.Channels, frames))
+                    {
+                        VstAudioBuffer[] input = vstAudioBufferManager.Buffers.ToArray();
+                        VstAudioBuffer[] output = vstAudioBufferManager2.Buffers.ToArray();
+                        CpoyToVstBuffer(buffer, blockOffset, blockSamples, input);
 
-                    vst_.PluginCommandStub.Commands.StartProcess();
-                    vst_.PluginCommandStub.Commands.ProcessReplacing(input, output);
-                    vst_.PluginCommandStub.Commands.StopProcess();
+                        vst_.PluginCommandStub.Commands.StartProcess();
+                        vst_.PluginCommandStub.Commands.ProcessReplacing(input, output);
+                        vst_.PluginCommandStub.Commands.StopProcess();
 
-                    // The processed output overwrites the same region of buffer that was read, so
-                    // the returned count is still read.
-                    CpoyToBuffer(output, buffer, offset, read);
+                        // The processed output overwrites the same region of buffer that was read, so
+                        // the returned count is still read.
+                        CpoyToBuffer(output, buffer, blockOffset, blockSamples);
+                    }
                 }
             }
             return read;
