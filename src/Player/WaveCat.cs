@@ -24,7 +24,7 @@ namespace dalroren.Player
             update_ = update;
             // Start time converted to interleaved samples: 1.5 s at 44100 Hz stereo gives 44100 ×
             // 1.5 × 2 = 132300.
-            start_update_sample_ = (long)(update.WaveFormat.SampleRate * start_time.TotalSeconds * update.WaveFormat.Channels);
+            start_update_sample_ = (long)(update.WaveFormat.SampleRate * start_time.TotalSeconds) * update.WaveFormat.Channels;
             update_end_ = false;
         }
 
