@@ -178,8 +178,9 @@ namespace dalroren.Player.WaveFormRender
             {
                 // The height is divided by scale_y so the points are in unscaled units; the await
                 // resumes on the UI thread before mainCanvas is touched.
-                data_pointss = await Task.Factory.StartNew(() => RenderThreadFunc(file, ActualHeight / scale_y, token));
+                var points = await Task.Factory.StartNew(() => RenderThreadFunc(file, ActualHeight / scale_y, token));
                 if (token.IsCancellationRequested) return;
+                data_pointss = points;
             }
 
             // Both null means the MIDI load gave nothing, or the waveform render failed and was
@@ -328,8 +329,8 @@ namespace dalroren.Player.WaveFormRender
             // at 6 when the canvas sits to the left of zero.
             double top = (ActualHeight - tips.ActualHeight) / 2;
             double left = Canvas.GetLeft(mainCanvas);
-            double tips_left = left + 6;
             if (double.IsNaN(left)) left = 0;
+            double tips_left = left + 6;
             TimeSpan span = GridModel.GetLocateTimeWithoutScale(Math.Abs(left * hori_scaling / scale_x));
             // mm is the minutes component, so hours are not shown. The custom format drops the
             // sign of a negative span, which is why a '-' is added below.
