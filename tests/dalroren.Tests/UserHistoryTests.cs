@@ -37,8 +37,8 @@ namespace dalroren.Tests
             }
         }
 
-        [Fact]
-        public void TwoProjectsOpenedWithinOneSecondBothStayInTheRecentFiles()
+        // Runs act with the recent files kept aside and puts them back afterwards.
+        private static void KeepingTheRecentFiles(System.Action act)
         {
             RegistryKey reg = Registry.CurrentUser.CreateSubKey(@"SoftWare\dalroren");
             RegistryKey history = reg.CreateSubKey("History");
@@ -46,14 +46,13 @@ namespace dalroren.Tests
             object last = reg.GetValue("LastProject");
             try
             {
-                ProjectHistory.Get().AddItem("first.gj");
-                ProjectHistory.Get().AddItem("second.gj");
-                var paths = history.GetValueNames().Select(n => history.GetValue(n)).ToList();
-                Assert.Contains("first.gj", paths);
-                Assert.Contains("second.gj", paths);
+                act();
             }
             finally
             {
+                // Mono's registry closes every handle on a key when one of them is disposed.
+                reg = Registry.CurrentUser.CreateSubKey(@"SoftWare\dalroren");
+                history = reg.CreateSubKey("History");
                 foreach (string name in history.GetValueNames())
                 {
                     history.DeleteValue(name);
@@ -71,6 +70,33 @@ namespace dalroren.Tests
                     reg.SetValue("LastProject", last);
                 }
             }
+        }
+
+        [Fact]
+        public void TwoProjectsOpenedWithinOneSecondBothStayInTheRecentFiles()
+        {
+            KeepingTheRecentFiles(() =>
+            {
+                ProjectHistory.Get().AddItem("first.gj");
+                ProjectHistory.Get().AddItem("second.gj");
+                RegistryKey history = Registry.CurrentUser.CreateSubKey(@"SoftWare\dalroren\History");
+                var paths = history.GetValueNames().Select(n => history.GetValue(n)).ToList();
+                Assert.Contains("first.gj", paths);
+                Assert.Contains("second.gj", paths);
+            });
+        }
+
+        [Fact]
+        public void SixProjectsOpenedLeaveTheFiveNewestInTheList()
+        {
+            KeepingTheRecentFiles(() =>
+            {
+                for (int i = 0; i < 6; i++)
+                {
+                    ProjectHistory.Get().AddItem("p" + i + ".gj");
+                }
+                Assert.Equal(new[] { "p5.gj", "p4.gj", "p3.gj", "p2.gj", "p1.gj" }, ProjectHistory.Get().Items.Select(item => item.Path));
+            });
         }
     }
 }
