@@ -80,13 +80,15 @@ namespace dalroren
             {
                 // If the subkey does not exist yet, root is null, so the GetValue call throws and
                 // the catch returns the default after logging.
-                RegistryKey root = Registry.CurrentUser.OpenSubKey(RegistryPath, false);
-                if (key == null)
+                using (RegistryKey root = Registry.CurrentUser.OpenSubKey(RegistryPath, false))
                 {
-                    return default_value;
+                    if (key == null)
+                    {
+                        return default_value;
+                    }
+                    object value = root.GetValue(key);
+                    return value == null ? default_value : value;
                 }
-                object value = root.GetValue(key);
-                return value == null ? default_value : value;
             }
             catch (Exception e)
             {
@@ -100,15 +102,17 @@ namespace dalroren
             {
                 // CreateSubKey opens the key for writing, or creates it first, so the first Set
                 // also creates the settings key.
-                RegistryKey root = Registry.CurrentUser.CreateSubKey(RegistryPath, true);
-                if (key == null)
+                using (RegistryKey root = Registry.CurrentUser.CreateSubKey(RegistryPath, true))
                 {
-                    return false;
+                    if (key == null)
+                    {
+                        return false;
+                    }
+                    // An int is written as a DWORD, which Get later returns as an int, letting GetInt
+                    // skip parsing.
+                    root.SetValue(key, value);
+                    return true;
                 }
-                // An int is written as a DWORD, which Get later returns as an int, letting GetInt
-                // skip parsing.
-                root.SetValue(key, value);
-                return true;
             }
             catch (Exception e)
             {
