@@ -38,8 +38,8 @@ namespace dalroren.components {
 
     private AudioPlayback Player; // 播放器
     /// <summary>
-    /// Increments on each preview request; a request that finds a different value after its
-    /// download gives up because a newer request started.
+    /// Increments on each preview request and when an add closes the dialog; a request that finds
+    /// a different value after its download gives up because a newer request started.
     /// </summary>
     private int play_task_id_ = 0; // 播放进度id
     private int add_task_id_ = 0; // 添加任务
@@ -53,9 +53,14 @@ namespace dalroren.components {
 
     public ObservableCollection<AccompanimentItem> Items { get; set; } = new ObservableCollection<AccompanimentItem>();
     /// <summary>
-    /// Hashes being downloaded, used to refuse a second concurrent download of the same file.
+    /// Hashes being downloaded; a second request for the same file waits for that download
+    /// (download_waits_) instead of starting another.
     /// </summary>
     private Dictionary<string, string> downloading_files_ = new Dictionary<string, string>();
+    /// <summary>
+    /// Completes with the local path, or an empty string, when the download of a hash ends.
+    /// </summary>
+    private Dictionary<string, TaskCompletionSource<string>> download_waits_ = new Dictionary<string, TaskCompletionSource<string>>();
 
     public AccompanimentTemplateForm() {
       Play=new RelayCommand(OnPlay);
@@ -152,9 +157,15 @@ namespace dalroren.components {
       // 防止对一个文件并发下载
       if(downloading_files_.ContainsKey(item.Hash)) {
         Logger.Info("[AI辅助] 取消重复下载！文件:"+file);
-        return string.Empty;
+        string done = await download_waits_[item.Hash].Task;
+        if(string.IsNullOrEmpty(done)) {
+          item.SetStatus("下载文件失败!", true);
+        }
+        return done;
       }
       downloading_files_.Add(item.Hash, file);
+      var wait = new TaskCompletionSource<string>();
+      download_waits_.Add(item.Hash, wait);
 
       // 文件不存在或不一致, download to .tmp
       Logger.Info("[AI辅助]下载 , url:"+item.URL+", 文件:"+file);
@@ -164,8 +175,11 @@ namespace dalroren.components {
       string temp = System.IO.Path.GetTempFileName();
       bool suc = await HttpRequester.DownloadFile(item.URL,temp).ConfigureAwait(true);
       downloading_files_.Remove(item.Hash);
+      download_waits_.Remove(item.Hash);
       if(!suc) { // 下载文件失败
+        DeleteTemp(temp);
         item.SetStatus("下载文件失败!", true);
+        wait.SetResult(string.Empty);
         return string.Empty;
       }
 
@@ -180,11 +194,22 @@ namespace dalroren.components {
           System.IO.File.Delete(file);
         }
         System.IO.File.Move(temp,file);   
+        wait.SetResult(file);
         return file;
       } catch (Exception ex) {
         Logger.Error(ex);
+        DeleteTemp(temp);
       }
+      wait.SetResult(string.Empty);
       return string.Empty;
+    }
+
+    private static void DeleteTemp(string temp) {
+      try {
+        System.IO.File.Delete(temp);
+      } catch (Exception ex) {
+        Logger.Error(ex);
+      }
     }
 
     private async void OnPlay(object id) {
@@ -273,6 +298,7 @@ namespace dalroren.components {
           item.SetStatus(string.Empty, false);
           File=file;
           FileDetails=details;
+          ++play_task_id_;
           Close();
           return;
         }
