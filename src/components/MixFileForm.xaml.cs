@@ -28,6 +28,8 @@ namespace dalroren.components
 
         private CancellationTokenSource cancellation_ = new CancellationTokenSource();
 
+        private bool succeeded_ = false;
+
         public MixFileForm()
         {
             InitializeComponent();
@@ -66,6 +68,7 @@ namespace dalroren.components
                 MixProgress = progress;
                 if (progress >= 1.0)
                 {
+                    succeeded_ = true;
                     Title = "导出音频文件完成!";
                     Browse.IsEnabled = true;
                     OkButtonContent = "完成";
@@ -80,7 +83,24 @@ namespace dalroren.components
 
         public void StartMix()
         {
-            System.Threading.Tasks.Task.Factory.StartNew(() => Mixer.Mix(Source, OutPath, new EncoderProgress(OnProgress), cancellation_.Token));
+            System.Threading.Tasks.Task.Factory.StartNew(() => Mixer.Mix(Source, OutPath, new EncoderProgress(OnProgress), cancellation_.Token))
+                .ContinueWith(t =>
+                {
+                    Source?.Dispose();
+                    if (!t.IsFaulted && t.Result)
+                    {
+                        return;
+                    }
+                    Dispatcher.Invoke(new Action(() =>
+                    {
+                        if (cancellation_.IsCancellationRequested)
+                        {
+                            return;
+                        }
+                        Title = "导出音频文件失败!";
+                        KMessageBox.Show(Title);
+                    }));
+                });
         }
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
@@ -107,7 +127,7 @@ namespace dalroren.components
             cancellation_.Cancel();
             if (DialogResult != true)
             {
-                DialogResult = false;
+                DialogResult = succeeded_;
             }
             this.Close();
         }
