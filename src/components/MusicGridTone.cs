@@ -316,6 +316,7 @@ namespace dalroren.components
             ti.AddRange(current.Keys[0], current.Keys[current.Count - 1]);
             MergePoint(ti);
             ti.FreshGeometry();
+            DrawFinalLine(ti);
 
             if (this.model != null)
             {
