@@ -68,10 +68,13 @@ namespace dalroren.components
             if (this.MusicScoreFile != null)
             {
                 var track = this.MusicScoreFile.GetTrack(TrackID);
-                inited_changed_event = true;
-                this.MusicScoreFile.TrackVolumeChangedEvent += OnTrackVolumeChanged;
-                this.MusicScoreFile.DataChangedEvent += OnDataChanged;
-                this.MusicScoreFile.TrackEQChangedEvent += OnTrackEQChanged;
+                if (!inited_changed_event)
+                {
+                    inited_changed_event = true;
+                    this.MusicScoreFile.TrackVolumeChangedEvent += OnTrackVolumeChanged;
+                    this.MusicScoreFile.DataChangedEvent += OnDataChanged;
+                    this.MusicScoreFile.TrackEQChangedEvent += OnTrackEQChanged;
+                }
                 var volume = this.MusicScoreFile.GetMasterVolume(TrackID);
                 Volume.Value = volume.Volume * Volume.Maximum;
                 Solo.IsChecked = this.MusicScoreFile.IsSolo(TrackID);
@@ -95,6 +98,7 @@ namespace dalroren.components
                 this.MusicScoreFile.TrackVolumeChangedEvent -= OnTrackVolumeChanged;
                 this.MusicScoreFile.TrackEQChangedEvent -= OnTrackEQChanged;
                 this.MusicScoreFile.DataChangedEvent -= OnDataChanged;
+                inited_changed_event = false;
             }
         }
         private void UpdateTrackImage()
