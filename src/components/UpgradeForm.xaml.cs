@@ -25,6 +25,11 @@ namespace dalroren.components
             glob.UpgradeService.GetInstance().OnUpgradeSearchCallback += UpgradeForm_OnUpgradeSearchCallback;
             glob.UpgradeService.GetInstance().OnUpgradeDownloadCallback += UpgradeForm_OnUpgradeDownloadCallback;
             glob.UpgradeService.GetInstance().SearchAsync();
+            Closed += (s, e) =>
+            {
+                glob.UpgradeService.GetInstance().OnUpgradeSearchCallback -= UpgradeForm_OnUpgradeSearchCallback;
+                glob.UpgradeService.GetInstance().OnUpgradeDownloadCallback -= UpgradeForm_OnUpgradeDownloadCallback;
+            };
         }
 
         private void UpgradeForm_OnUpgradeSearchCallback(bool success, glob.UpdateInfo update_info)
