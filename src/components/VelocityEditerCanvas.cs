@@ -145,7 +145,7 @@ namespace dalroren.components
                 if (Math.Abs(pt.X - item.current_rect.Left) == minOffset)
                 {
                     double radius = 4;
-                    double y = Math.Min(Math.Max(pt.Y, 0), this.ActualHeight - 2 * radius);
+                    double y = Math.Min(Math.Max(pt.Y - radius, 0), this.ActualHeight - 2 * radius);
                     byte newVelocity = (byte)(127 - (y * 127) / (this.ActualHeight - 2 * radius));
                     
                     item.m_bi.Velocity = newVelocity;
