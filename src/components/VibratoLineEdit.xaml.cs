@@ -133,10 +133,10 @@ namespace dalroren.components
                 double bt = Canvas.GetTop(b);
                 if (al == bl)
                 {
-                    return (int)(at - bt);
+                    return at.CompareTo(bt);
                 }
 
-                return (int)(al - bl);
+                return al.CompareTo(bl);
             });
 
             foreach (Ellipse el in ellipseList)
@@ -217,11 +217,11 @@ namespace dalroren.components
             {
                 Point pos = e.GetPosition(edit);
                 double rx = select_ellipse.Width / 2;
-                pos.X = Math.Min(Math.Max(pos.X, -rx), edit.Width - rx);
-                pos.Y = Math.Min(Math.Max(pos.Y, -rx), edit.Height - rx);
+                pos.X = Math.Min(Math.Max(pos.X, 0), edit.Width);
+                pos.Y = Math.Min(Math.Max(pos.Y, 0), edit.Height);
 
-                Canvas.SetLeft(select_ellipse, pos.X);
-                Canvas.SetTop(select_ellipse, pos.Y);
+                Canvas.SetLeft(select_ellipse, pos.X - rx);
+                Canvas.SetTop(select_ellipse, pos.Y - rx);
 
                 FreshPath();
 

@@ -510,6 +510,7 @@ namespace dalroren.components
             {
                 Point p = e.GetPosition(edit);
                 double r = select_ellipse.Width / 2;
+                p.Offset(-r, -r);
                 p.X = Math.Min(Math.Max(p.X, -r), edit.ActualWidth - r);
                 p.Y = Math.Min(Math.Max(p.Y, -r + margin), edit.ActualHeight - r - margin);
                 Canvas.SetLeft(select_ellipse, p.X);
