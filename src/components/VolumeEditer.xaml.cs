@@ -293,9 +293,9 @@ namespace dalroren.components
                 double bTop = Canvas.GetTop(b);
                 if (aLeft == bLeft)
                 {
-                    return (int)(aTop - bTop);
+                    return aTop.CompareTo(bTop);
                 }
-                return (int)(aLeft - bLeft);
+                return aLeft.CompareTo(bLeft);
             });
 
             if (clearOverlap == false)
