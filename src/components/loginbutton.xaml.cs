@@ -91,27 +91,29 @@ namespace dalroren.components
                             Uri uri = new Uri(user_info.UserPic);
                             var request = WebRequest.Create(uri);
                             request.Timeout = -1;
-                            var response = request.GetResponse();
-                            BinaryReader reader = new BinaryReader(response.GetResponseStream());
-                            MemoryStream memoryStream = new MemoryStream();
+                            using (var response = request.GetResponse())
+                            using (BinaryReader reader = new BinaryReader(response.GetResponseStream()))
+                            {
+                                MemoryStream memoryStream = new MemoryStream();
 
-                            byte[] bytes = new byte[chunk_size];
-                            int next = reader.Read(bytes, 0, chunk_size);
-                            while (next > 0)
-                            {
-                                memoryStream.Write(bytes, 0, next);
-                                next = reader.Read(bytes, 0, chunk_size);
+                                byte[] bytes = new byte[chunk_size];
+                                int next = reader.Read(bytes, 0, chunk_size);
+                                while (next > 0)
+                                {
+                                    memoryStream.Write(bytes, 0, next);
+                                    next = reader.Read(bytes, 0, chunk_size);
+                                }
+                                dispatcher_.BeginInvoke(DispatcherPriority.Normal, new System.Action(() =>
+                                {
+                                    user_image_ = new BitmapImage();
+                                    user_image_.BeginInit();
+                                    memoryStream.Seek(0, System.IO.SeekOrigin.Begin);
+                                    user_image_.StreamSource = memoryStream;
+                                    user_image_.EndInit();
+                                    UserHeader.Source = user_image_;
+                                    UserImage.Source = user_image_;
+                                }));
                             }
-                            dispatcher_.BeginInvoke(DispatcherPriority.Normal, new System.Action(() =>
-                            {
-                                user_image_ = new BitmapImage();
-                                user_image_.BeginInit();
-                                memoryStream.Seek(0, System.IO.SeekOrigin.Begin);
-                                user_image_.StreamSource = memoryStream;
-                                user_image_.EndInit();
-                                UserHeader.Source = user_image_;
-                                UserImage.Source = user_image_;
-                            }));
 
                         }
                         catch (Exception exp)
