@@ -246,6 +246,8 @@ namespace dalroren.components
 				TrackViewBaseControl item = FindSingleVisualChildren<TrackViewBaseControl>(
 					track_view_right.ItemContainerGenerator.ContainerFromIndex(i));
 
+				if (item == null)
+					continue;
 				if (item.TrackID == singer)
 				{
 					TickerView.ScrollToVerticalOffset(offset);
