@@ -157,6 +157,7 @@ namespace dalroren.components
                     cnt++;
                     currentWidth = nextWidth;
                 }
+                currentWidth = width;
             }
         }
     }
