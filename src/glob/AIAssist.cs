@@ -80,7 +80,7 @@ namespace dalroren.glob
             }
             else
             {
-                var err = jsonObject.GetValue("error").ToObject<string>();
+                var err = jsonObject.Value<string>("error");
                 Logger.Error("AI 辅助模式请求公共列表失败, err:" + err);
                 return null;
             }
@@ -113,7 +113,7 @@ namespace dalroren.glob
             }
             else
             {
-                var err = jsonObject.GetValue("error").ToObject<string>();
+                var err = jsonObject.Value<string>("error");
                 Logger.Error("AI 辅助模式获取防盗链地址失败, err:" + err);
                 return null; ;
             }
@@ -193,7 +193,7 @@ namespace dalroren.glob
             }
             else
             {
-                var err = jsonObject.GetValue("error").ToObject<string>();
+                var err = jsonObject.Value<string>("error");
                 Logger.Error("AI 辅助模式获取伴奏详情失败, err:" + err);
                 return null; ;
             }
