@@ -29,12 +29,18 @@ namespace dalroren.glob
                             {
                                 if (String.IsNullOrEmpty(dest_file_name))
                                 {
-                                    DirectoryInfo d = new DirectoryInfo(Path.GetDirectoryName(Path.Combine(dest_file_path, entry.FullName)));
+                                    string target_path = Path.GetFullPath(Path.Combine(dest_file_path, entry.FullName));
+                                    string root_path = Path.GetFullPath(dest_file_path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                                    if (!target_path.StartsWith(root_path, StringComparison.OrdinalIgnoreCase))
+                                    {
+                                        continue;
+                                    }
+                                    DirectoryInfo d = new DirectoryInfo(Path.GetDirectoryName(target_path));
                                     if (!d.Exists)
                                     {
                                         d.Create();
                                     }
-                                    entry.ExtractToFile(Path.Combine(dest_file_path, entry.FullName), true);
+                                    entry.ExtractToFile(target_path, true);
                                     success = true;
                                 }
                                 else
@@ -43,10 +49,7 @@ namespace dalroren.glob
                                     {
                                         entry.ExtractToFile(dest_file_path, true);
                                         success = true;
-                                        if (String.IsNullOrEmpty(dest_file_name))
-                                        {
-                                            break;
-                                        }
+                                        break;
                                     }
                                 }
                             }
