@@ -237,6 +237,7 @@ namespace dalroren.glob
                         if (cancled_ == true)
                         {
                             dispatcher_.BeginInvoke(DispatcherPriority.Background, new Action(() => { OnPitchLineDataFinished(false, null, res.Error_msg, task_id); }));
+                            return;
                         }
                         singer_tones_list.Add(track.TrackID, new Tuple<string, SortedList<double, double>>(hash, res.PitchLine));
                     }
@@ -320,7 +321,7 @@ namespace dalroren.glob
                 JToken data_token;
                 if (!json.TryGetValue("status", out data_token) || data_token.ToObject<int>() != 1)
                 {
-                    result.Error_msg = json.GetValue("error").ToObject<string>();
+                    result.Error_msg = json.Value<string>("error");
                     Logger.Error(host_ + "/v1/makesong/add_picth_line_task get error:" + result.Error_msg);
                     return result;
                 }
@@ -378,7 +379,7 @@ namespace dalroren.glob
                     JToken data_token;
                     if (!json.TryGetValue("status", out data_token) || data_token.ToObject<int>() != 1)
                     {
-                        var error = json.GetValue("error").ToObject<string>();
+                        var error = json.Value<string>("error");
                         Logger.Error(host_ + "/v1/makesong/get_picth_line_result get error:" + error);
                         return new PitchLineResult { Error_msg = error };
                     }
@@ -479,6 +480,7 @@ namespace dalroren.glob
                         if (cancled_ == true)
                         {
                             dispatcher_.BeginInvoke(DispatcherPriority.Background, new Action(() => { OnPitchLineDataFinishedBeforeVSingerData(false, null, start, end, res.Error_msg, callback, task_id); }));
+                            return;
                         }
                         singer_tones_list.Add(track.TrackID, new Tuple<string, SortedList<double, double>>(hash, res.PitchLine));
                     }
@@ -794,7 +796,7 @@ namespace dalroren.glob
                 JToken data_token;
                 if (!json.TryGetValue("status", out data_token) || data_token.ToObject<int>() != 1)
                 {
-                    result.Error_msg = json.GetValue("error").ToObject<string>();
+                    result.Error_msg = json.Value<string>("error");
                     Logger.Error(host_ + "/v1/makesong/pc_synthetize_task get error:" + result.Error_msg);
                     return result;
                 }
@@ -844,7 +846,7 @@ namespace dalroren.glob
                 JToken data_token;
                 if (!json.TryGetValue("status", out data_token) || data_token.ToObject<int>() != 1)
                 {
-                    var error = json.GetValue("error").ToObject<string>();
+                    var error = json.Value<string>("error");
                     Logger.Error(host_ + "/v1/makesong/pc_synthetize_task get error:" + error);
                     return new VSingerDataResult { Error = error };
                 }
