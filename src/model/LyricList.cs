@@ -50,7 +50,7 @@ namespace dalroren.model {
     public InitLyricEditEvent initLyricEditEvent = null;
     /// <summary>
     /// Shared cursor for the foreach interface; it must be -1 before an enumeration starts, which
-    /// is why selection, removal and NotifyReset set it back.
+    /// is why GetEnumerator, selection, removal and NotifyReset set it back.
     /// </summary>
     private int current_index;
 
@@ -163,13 +163,15 @@ namespace dalroren.model {
 
     public void Modify(string id, LyricItem item) {
       // A changed beat ID or a moved rounded position needs a new key, so the item is removed and
-      // re-added without events. EditMoved then updates its visibility and placement, also without
-      // events.
+      // re-added without events. For the selected singer, EditMoved then updates its visibility and
+      // placement, also without events.
       if (IsIdChanged(id, item) || IsLocateChanged(id, item)) {
         Remove(id, item, false);
         Add(id, item, false);
       }
-      this.EditMoved(item, false);
+      if (id == select_singer) {
+        this.EditMoved(item, false);
+      }
     }
     public void Modify(LyricItem item) {
       Modify(select_singer, item);
@@ -350,6 +352,7 @@ namespace dalroren.model {
     }
 
     IEnumerator IEnumerable.GetEnumerator() {
+      Reset();
       return this; // return iterator object
     }
     /// <summary>
@@ -545,6 +548,7 @@ namespace dalroren.model {
       if (!rect.IntersectsWith(renderRect)) {
         b_in_range = false;
       }
+      int old_index = notify ? GetDisplayIndexByEdit(li.edit) : -1;
       li.inRange = b_in_range;
 
       if (b_in_range) {
@@ -560,7 +564,7 @@ namespace dalroren.model {
         return;
       }
 
-      int index = GetDisplayIndexByEdit(li.edit);
+      int index = b_in_range ? GetDisplayIndexByEdit(li.edit) : old_index;
       if (index < 0) {
         return;
       }

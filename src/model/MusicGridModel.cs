@@ -2546,7 +2546,8 @@ namespace dalroren.model
                     Rect ori = item.ori_rect;
                     item.current_rect = new Rect(ori.Location, ori.Size);
                     item.current_rect.Scale(scaleX, scaleY);
-                    m_tes.EditMoved(item, false);
+                    if (singer.id == m_tes.select_singer)
+                        m_tes.EditMoved(item, false);
                 }
             }
             m_tes.NotifyReset();
