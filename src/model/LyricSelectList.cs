@@ -27,7 +27,7 @@ namespace dalroren.model {
       IEnumerable {
 
     public event NotifyCollectionChangedEventHandler CollectionChanged;
-    private int current_index;
+    private int current_index = -1;
     /// <summary>
     /// 选中列表
     /// </summary>
@@ -97,6 +97,7 @@ namespace dalroren.model {
       }
     }
     public IEnumerator GetEnumerator() {
+      Reset();
       return (IEnumerator)this; // return iterator object
     }
     public bool MoveNext() {
