@@ -129,7 +129,7 @@ namespace dalroren.model
         private int GetNextValidNote(SimpleNote sn, int note, int pre_note)
         {
             if (sn.rest) { return 0; }
-            for (int i = 0; i < note - ai_low_pitch; i++)
+            for (int i = 0; i <= note - ai_low_pitch; i++)
             {
                 int checkNote = note - i;
                 if (CheckNoteValid(sn, checkNote, pre_note))
@@ -138,7 +138,7 @@ namespace dalroren.model
                 }
 
             }
-            for (int i = 0; i < ai_up_pitch - note; i++)
+            for (int i = 0; i <= ai_up_pitch - note; i++)
             {
                 int checkNote = note + i;
                 if (CheckNoteValid(sn, checkNote, pre_note))
@@ -819,9 +819,9 @@ namespace dalroren.model
             lyric_list.Sort((a, b) => {
                 if (a.current_rect.Left != b.current_rect.Left)
                 {
-                    return (int)(a.current_rect.Left - b.current_rect.Left);
+                    return a.current_rect.Left.CompareTo(b.current_rect.Left);
                 }
-                return (int)(a.current_rect.Top - b.current_rect.Top);
+                return a.current_rect.Top.CompareTo(b.current_rect.Top);
             });
             return lyric_list;
         }
@@ -1410,7 +1410,7 @@ namespace dalroren.model
                     m_tes.Modify(id, li);
                 }
             }
-            CheckPlaySet();
+            CheckPlaySet(id);
             m_tes.NotifyReset();
         }
 
@@ -2145,7 +2145,7 @@ namespace dalroren.model
                 int level = key / 12;
                 if (key < 0)
                 {
-                    level = 0 - (Math.Abs(key) / 12 + 1);
+                    level = 0 - ((Math.Abs(key) + 11) / 12);
                     key -= level * 12;
                 }
                 int tonePos = beats[key % 12];
@@ -2515,7 +2515,7 @@ namespace dalroren.model
                 var instrumrnts = (dalroren.Instruments.CHANNEL_10[])Enum.GetValues(typeof(dalroren.Instruments.CHANNEL_10));
                 double top2222 = (MaxKeys - (int)instrumrnts[0]) * m_editHeight;
                 double bottom = (MaxKeys - (int)instrumrnts[^1]) * m_editHeight;
-                double creatY = top / scale_y_;
+                double creatY = top;
 
                 if (creatY > top2222 || creatY < bottom)
                 {
