@@ -103,7 +103,18 @@ namespace dalroren.pinyin
                 chinese_str += item.Lyric[0];
             }
 
-            List<string> rltLTR = Segmentation.SegMMLeftToRight(chinese_str, pinyin_dict.Dictionary);
+            PinyinDictionary dict = pinyin_dict;
+            if (dict == null)
+            {
+                for (int j = 0; j < beat_items.Count; j++)
+                {
+                    BeatItem one_item = beat_items[j];
+                    one_item.RecommandPinyin = "";
+                    lstResult.Add(one_item);
+                }
+                return lstResult;
+            }
+            List<string> rltLTR = Segmentation.SegMMLeftToRight(chinese_str, dict.Dictionary);
             // A null segmentation returns an empty list, so this run's notes are not added to the
             // result.
             if (rltLTR == null) return lstResult;
