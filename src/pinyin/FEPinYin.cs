@@ -328,10 +328,10 @@ namespace dalroren.pinyin
 
 
             //计算"-"的拼音
-            for (int i = dash_index.Count - 1; i >= 0; i--)
+            for (int i = 0; i < dash_index.Count; i++)
             {
                 // Each dash note gets an empty reading and is inserted at the list position equal
-                // to its index in the input, working from the last recorded dash to the first.
+                // to its index in the input, working from the first recorded dash to the last.
                 BeatItem one_item = beat_items[dash_index[i]];
                 one_item.RecommandPinyin = "";
                 lstResult.Insert(dash_index[i], one_item);
