@@ -170,8 +170,8 @@ namespace dalroren.utility
                 // Emits every value from last_velocity up to, but not including, the new one, each
                 // at the X where the segment reaches that value's height. Trace for values 64 to
                 // 66: 64 falls at the segment start and is skipped when that X is already present,
-                // and 65 falls midway. 66 is only emitted as the first step of a following
-                // segment.
+                // and 65 falls midway. 66 is emitted as the first step of a following segment,
+                // or at the last point after the loop.
                 if (velocity > last_velocity)
                 {
                     for (byte j = last_velocity; j < velocity; j++)
@@ -199,6 +199,8 @@ namespace dalroren.utility
                 last_velocity = velocity;
                 last_point = point;
             }
+            if (point_list.Count > 0 && !list.ContainsKey(last_point.X))
+                list.Add(last_point.X, last_velocity);
             return list;
         }
         /// <summary>

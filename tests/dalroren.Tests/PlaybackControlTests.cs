@@ -82,5 +82,17 @@ namespace dalroren.Tests
                 player.Dispose();
             }
         }
+
+        [Fact]
+        public void AVolumeLineReachesItsLastPointsValue()
+        {
+            // Y 2 is MIDI value 127: the line rises from silence to full over 100 ticks.
+            var volume = new VolumeMap(new[] { new System.Windows.Point(0, 0), new System.Windows.Point(100, 2) }, utility.LinePointHelp.LineType.line);
+
+            ControlItem last = volume.ToControlItems().Last();
+
+            Assert.Equal(100, last.Time);
+            Assert.Equal(127, (byte)last.Value);
+        }
     }
 }
