@@ -118,18 +118,18 @@ namespace dalroren.pinyin
             // A null segmentation returns an empty list, so this run's notes are not added to the
             // result.
             if (rltLTR == null) return lstResult;
-            // num2 walks beat_items in step with the syllables, so the syllable count across all
+            // item_index walks beat_items in step with the syllables, so the syllable count across all
             // words must match the number of notes.
-            int num2 = 0;
+            int item_index = 0;
             for (int i = 0; i < rltLTR.Count; i++)
             {
                 string pinyin = "";
                 if (rltLTR[i].Length == 1 && rltLTR[i][0] == '-')
                 {
-                    BeatItem one_item = beat_items[num2];
+                    BeatItem one_item = beat_items[item_index];
                     one_item.RecommandPinyin = "";
                     lstResult.Add(one_item);
-                    num2++;
+                    item_index++;
                     continue;
                 }
 
@@ -153,10 +153,10 @@ namespace dalroren.pinyin
                 string[] splitArr = pinyin.Split(' ');
                 foreach (string one_pinyin in splitArr)
                 {
-                    BeatItem one_item = beat_items[num2];
+                    BeatItem one_item = beat_items[item_index];
                     one_item.RecommandPinyin = one_pinyin;
                     lstResult.Add(one_item);
-                    num2++;
+                    item_index++;
                 }
             }
             return lstResult;
