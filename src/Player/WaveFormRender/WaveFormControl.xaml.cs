@@ -32,7 +32,7 @@ namespace dalroren.Player.WaveFormRender
         /// The last waveform result as Point[channel, column]; null for MIDI files or when
         /// rendering failed.
         /// </summary>
-        private Point[,] data_pointss;
+        private Point[,] wave_points;
 
         private const double default_hori_scaling = 2;
         public static readonly DependencyProperty FileProperty = DependencyProperty.Register(
@@ -144,7 +144,7 @@ namespace dalroren.Player.WaveFormRender
         {
             // With points already computed, only the canvas is laid out again at the new height.
             // Otherwise a File set before the control had a size is rendered now.
-            if (data_pointss != null)
+            if (wave_points != null)
             {
                 canvas_width = mainCanvas.Update(ActualHeight);
             }
@@ -168,11 +168,11 @@ namespace dalroren.Player.WaveFormRender
             var token = cts_.Token;
             MidiFile midi_file = null;
             // .mid is matched case-insensitively and loaded on the UI thread. Clearing
-            // data_pointss sends both OnSizeChanged and the branch below down the MIDI path.
+            // wave_points sends both OnSizeChanged and the branch below down the MIDI path.
             if (file.ToLower().EndsWith(".mid"))
             {
                 midi_file = MidiPlayer.CreateMidiFile(file);
-                data_pointss = null;
+                wave_points = null;
             }
             else
             {
@@ -180,20 +180,20 @@ namespace dalroren.Player.WaveFormRender
                 // resumes on the UI thread before mainCanvas is touched.
                 var points = await Task.Factory.StartNew(() => RenderThreadFunc(file, ActualHeight / scale_y, token));
                 if (token.IsCancellationRequested) return;
-                data_pointss = points;
+                wave_points = points;
             }
 
             // Both null means the MIDI load gave nothing, or the waveform render failed and was
             // logged.
-            if ((midi_file == null) && (data_pointss == null)) return;
+            if ((midi_file == null) && (wave_points == null)) return;
 
             last_render_width = ActualWidth;
             if (mainCanvas != null)
             {
-                if (data_pointss != null && data_pointss.Length > 0)
+                if (wave_points != null && wave_points.Length > 0)
                 {
-                    int channels = data_pointss.GetLength(0);
-                    int columns = data_pointss.GetLength(1);
+                    int channels = wave_points.GetLength(0);
+                    int columns = wave_points.GetLength(1);
 
                     PointCollection[] lines = new PointCollection[channels];
                     {
@@ -202,7 +202,7 @@ namespace dalroren.Player.WaveFormRender
                             // Copies each channel row, tops then mirrored bottoms, into one
                             // PointCollection, so mainCanvas gets one closed outline per channel.
                             lines[channel] = new PointCollection(Enumerable.Range(0, columns).Select((column) =>
-                                new Point(data_pointss[channel, column].X, data_pointss[channel, column].Y)).ToArray());
+                                new Point(wave_points[channel, column].X, wave_points[channel, column].Y)).ToArray());
                         }
                     }
 
