@@ -527,17 +527,17 @@ namespace dalroren.components
                 for (int i = 0; i < keys.Count; i++)
                 {
                     string key = key_node[12 - i % 12] as string;
-                    bool flag = true;
+                    bool hover = true;
                     if (i % 12 == 11)
                     {
-                        flag = false;
+                        hover = false;
                     }
                     key += (9 - i / 12);
-                    IPianoKey tmp = keys[i] as IPianoKey;
-                    if (tmp != null)
+                    IPianoKey piano_key = keys[i] as IPianoKey;
+                    if (piano_key != null)
                     {
-                        tmp.SetKey(key, flag);
-                        tmp.EnableG(false);
+                        piano_key.SetKey(key, hover);
+                        piano_key.EnableG(false);
                     }
                 }
             }
