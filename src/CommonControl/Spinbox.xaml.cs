@@ -162,15 +162,15 @@ namespace dalroren.CommonControl
             {
                 value = Maximum;
             }
-            double num = Math.Round(value, Decimal);
+            double rounded = Math.Round(value, Decimal);
             string text = "";
             // With no decimals, the invariant G format prints a whole number, so 42.0 becomes 42.
             // Otherwise F with Decimal digits pads the fraction, so with Decimal 2, 3.1 becomes
             // 3.10, using a dot as the separator.
             if (Decimal == 0){
-                text = ((decimal)num).ToString("G", CultureInfo.InvariantCulture);
+                text = ((decimal)rounded).ToString("G", CultureInfo.InvariantCulture);
             } else {
-                text = num.ToString("F" + ((decimal)Decimal).ToString("G"), CultureInfo.InvariantCulture);
+                text = rounded.ToString("F" + ((decimal)Decimal).ToString("G"), CultureInfo.InvariantCulture);
             }
             
             // Skipping an unchanged text avoids raising TextChanged again, which would re-enter
@@ -190,8 +190,8 @@ namespace dalroren.CommonControl
             }
             set {
                 MakeText(value);
-                double num = Math.Round(value, Decimal);
-                SetValue(ValueProperty, num); 
+                double rounded = Math.Round(value, Decimal);
+                SetValue(ValueProperty, rounded); 
             }
         }
 

@@ -162,8 +162,8 @@ namespace dalroren.components
 
         private double GetNearestLine(double x)
         {
-            int num = (int)Math.Round(x / edit_width_, MidpointRounding.AwayFromZero);
-            return edit_width_ * num;
+            int line_index = (int)Math.Round(x / edit_width_, MidpointRounding.AwayFromZero);
+            return edit_width_ * line_index;
         }
 
         private static void OnValueChanged(DependencyObject dpobj, DependencyPropertyChangedEventArgs e)
