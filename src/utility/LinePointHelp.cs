@@ -86,18 +86,18 @@ namespace dalroren.utility
             {
                 return point_list[point_list.Count - 1].Y;
             }
-            int temp = 0;
+            int start_index = 0;
             // Consecutive lookups with growing X resume at the cached segment instead of scanning
             // from the start. A smaller or equal X rescans from index 0.
             if (abscissa > last_x && last_x>0)
             {
-                temp = last_point_index;
+                start_index = last_point_index;
             }
             double result = 1;
             // Stops at the first segment whose end X is not below the abscissa. An X before the
             // first point lands in the first segment and is extended along that segment's line.
             // With one point and an X below it, no segment exists and 1 is returned.
-            for (int i = temp; i < point_list.Count-1; i++)
+            for (int i = start_index; i < point_list.Count-1; i++)
             {
                 System.Windows.Point p1 = point_list[i];
                 System.Windows.Point p2 = point_list[i + 1];
@@ -155,11 +155,11 @@ namespace dalroren.utility
             System.Windows.Point last_point = new System.Windows.Point(0, 2);
             for (int i = 0; i < point_list.Count; i++)
             {
-                System.Windows.Point temp = point_list[i];
-                byte velocity = (byte)VolumeMap.YToMIDIValue(temp.Y);
+                System.Windows.Point drawn_point = point_list[i];
+                byte velocity = (byte)VolumeMap.YToMIDIValue(drawn_point.Y);
                 // Y is rebuilt from the rounded MIDI value, so crossings are measured on the line
                 // between quantised heights rather than the raw drawn ones.
-                System.Windows.Point point = new System.Windows.Point(temp.X,VolumeMap.MIDIValueToY(new SevenBitNumber(velocity)) );
+                System.Windows.Point point = new System.Windows.Point(drawn_point.X,VolumeMap.MIDIValueToY(new SevenBitNumber(velocity)) );
                 if (i == 0)
                 {
                     last_velocity = velocity;
