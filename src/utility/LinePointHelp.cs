@@ -204,19 +204,19 @@ namespace dalroren.utility
             return list;
         }
         /// <summary>
-        /// Inverse interpolation: the parameter named abscissa carries a Y, and the X where the
+        /// Inverse interpolation: the parameter ordinate carries a Y, and the X where the
         /// segment reaches it is returned. For start (0, 0.2), end (10, 0.4) and Y 0.3, the ratio
         /// is 50 and X is 5. A flat or vertical segment returns start.X instead of dividing by
         /// zero.
         /// </summary>
-        private double TryGetX(System.Windows.Point start, System.Windows.Point end, double abscissa)
+        private double TryGetX(System.Windows.Point start, System.Windows.Point end, double ordinate)
         {
             if(end.Y == start.Y || start.X == end.X)
             {
                 return start.X;
             }
             double ratio = (end.X - start.X) / (end.Y -start.Y);
-            double ret = (abscissa - start.Y) * ratio + start.X;
+            double ret = (ordinate - start.Y) * ratio + start.X;
             return ret;
         }
 
