@@ -2289,38 +2289,38 @@ namespace dalroren.model
             {
                 return set;
             }
-            LyricItem te = m_tes.GetItemByIndex(0);
+            LyricItem previous = m_tes.GetItemByIndex(0);
             for (int i = 1; i < m_tes.GetCount(); i++)
             {
-                LyricItem temp = m_tes.GetItemByIndex(i);
-                if (temp.m_bi.Lyric.Length > 0 && temp.m_bi.Lyric[0] == '-')
+                LyricItem current = m_tes.GetItemByIndex(i);
+                if (current.m_bi.Lyric.Length > 0 && current.m_bi.Lyric[0] == '-')
                     continue;
                 //时间代替
-                double leftLim = GetTimeX(te.m_bi.StartTick + te.m_bi.Duration);
+                double leftLim = GetTimeX(previous.m_bi.StartTick + previous.m_bi.Duration);
                 double postTime = GetLocateTime(leftLim).TotalMilliseconds;
-                double leftPos = postTime + te.m_bi.PostTime;
-                double rightLim = GetTimeX(temp.m_bi.StartTick);
+                double leftPos = postTime + previous.m_bi.PostTime;
+                double rightLim = GetTimeX(current.m_bi.StartTick);
                 double phonemeTime = GetLocateTime(rightLim).TotalMilliseconds;
-                double rightPos = phonemeTime + temp.m_bi.PreTime;
+                double rightPos = phonemeTime + current.m_bi.PreTime;
 
                 if (leftPos > phonemeTime)
                 {
                     leftPos = phonemeTime;
-                    te.m_bi.PostTime = Math.Round(phonemeTime - postTime, 2);
-                    if (!set.ContainsKey(te.m_bi.ID))
+                    previous.m_bi.PostTime = Math.Round(phonemeTime - postTime, 2);
+                    if (!set.ContainsKey(previous.m_bi.ID))
                     {
-                        set.Add(te.m_bi.ID, te.m_bi);
+                        set.Add(previous.m_bi.ID, previous.m_bi);
                     }
                 }
                 if (leftPos > rightPos)
                 {
-                    temp.m_bi.PreTime = Math.Round(leftPos - phonemeTime, 2);
-                    if (!set.ContainsKey(temp.m_bi.ID))
+                    current.m_bi.PreTime = Math.Round(leftPos - phonemeTime, 2);
+                    if (!set.ContainsKey(current.m_bi.ID))
                     {
-                        set.Add(temp.m_bi.ID, temp.m_bi);
+                        set.Add(current.m_bi.ID, current.m_bi);
                     }
                 }
-                te = temp;
+                previous = current;
             }
 
             return set;
