@@ -1430,7 +1430,7 @@ namespace dalroren
                             writer.WriteStartObject();
 
                             writer.WritePropertyName("ID");
-                            writer.WriteValue((int)count++);
+                            writer.WriteValue(count++);
                            
 
                             string pinyin = "";

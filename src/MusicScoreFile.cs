@@ -613,7 +613,7 @@ namespace dalroren
             int i = 1;
             while (i < list.Count)
             {
-                long startTickCurrent = (long)list[i].StartTick;
+                long startTickCurrent = list[i].StartTick;
                 if (startTickCurrent < edgeOfPrevious) //音符重叠，去除重叠音符
                 {
                     list.RemoveAt(i);

@@ -56,7 +56,7 @@ namespace dalroren
         }
         public override bool Equals(object obj)
         {
-            return ((ProjectSetting)this == (obj as ProjectSetting));
+            return (this == (obj as ProjectSetting));
         }
         public override int GetHashCode()
         {

@@ -580,7 +580,7 @@ namespace dalroren.Player
                     // progress receives both the running fractions from the provider and Encode's
                     // final 1.0.
                     progressProvider.ProgressEvent += progress;
-                    return Encode(progressProvider as ISampleProvider, out_path, progress,cancellation);
+                    return Encode(progressProvider, out_path, progress,cancellation);
                 }
             }
             catch (Exception e)
@@ -662,7 +662,7 @@ namespace dalroren.Player
                 // longest track finishes.
                 EncoderProgressProvider progressProvider = new EncoderProgressProvider(file, file.Duration, cancellation);
                 progressProvider.ProgressEvent += progress;
-                return Encode(progressProvider as ISampleProvider, out_path, progress,cancellation);
+                return Encode(progressProvider, out_path, progress,cancellation);
             }
             catch (Exception e)
             {

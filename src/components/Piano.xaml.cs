@@ -218,7 +218,7 @@ namespace dalroren.components
                     b_key.MouseLeave += new System.Windows.Input.MouseEventHandler(MyMouseLeave);
                     b_key.MouseDown += new System.Windows.Input.MouseButtonEventHandler(MyMouseDown);
                     b_key.getSingerColor = new global::dalroren.components.PianoBKey.GetSingerColor(GetSingerColor);
-                    ((PianoBKey)b_key).g_number.Visibility = System.Windows.Visibility.Hidden;
+                    b_key.g_number.Visibility = System.Windows.Visibility.Hidden;
                     keys.Add(index, b_key);
                     index++;
 

@@ -98,7 +98,7 @@ namespace dalroren.model {
     }
     public IEnumerator GetEnumerator() {
       Reset();
-      return (IEnumerator)this; // return iterator object
+      return this; // return iterator object
     }
     public bool MoveNext() {
       if (current_index >= select_list_.Count - 1) {

@@ -794,7 +794,7 @@ namespace dalroren.model
                 {
                     return (int) (a.StartTick - b.StartTick);
                 }
-                return (int) (a.Track - b.Track);
+                return a.Track - b.Track;
             });
             return beatItems;
         }
