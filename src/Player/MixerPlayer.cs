@@ -274,8 +274,7 @@ namespace dalroren.Player
         /// </summary>
         private float Mix(float a,float b)
         {
-            float c = a + b;
-            return c;
+            return a + b;
         }
 
         /// <summary>

@@ -98,8 +98,7 @@ namespace dalroren.Player
             samples += wave.WaveFormat.BlockAlign - 1;
             samples -= samples % wave.WaveFormat.BlockAlign;
             var provider = new PeakProvider(wave, wave.WaveFormat.Channels, samples);
-            Point[,] result = Render(provider, wave.TotalTime, image_size, cancellation);
-            return result;
+            return Render(provider, wave.TotalTime, image_size, cancellation);
         }
 
         /// <summary>

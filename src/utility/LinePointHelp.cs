@@ -216,8 +216,7 @@ namespace dalroren.utility
                 return start.X;
             }
             double ratio = (end.X - start.X) / (end.Y -start.Y);
-            double ret = (ordinate - start.Y) * ratio + start.X;
-            return ret;
+            return (ordinate - start.Y) * ratio + start.X;
         }
 
 
