@@ -469,7 +469,7 @@ namespace dalroren.components
 			{
 				SingerTrackTickerView tickerview = sender as SingerTrackTickerView;
 				(sender as SingerTrackTickerView).ChangeScale(scale_x, scale_y);
-				(sender as SingerTrackTickerView).hori_scaling = 2;               
+				(sender as SingerTrackTickerView).hori_scaling = default_hori_scaling;               
 				(sender as SingerTrackTickerView).SetSourceArea(source_height, source_width, source_visual_width, source_visual_height,
 					source_hori_offset, source_vert_offset, source_scale_x, source_scale_y);
 				(sender as SingerTrackTickerView).OnThumbnailMove += OnThumbnailMoved;
@@ -501,7 +501,7 @@ namespace dalroren.components
 			}
 			else if (sender is WaveFormControl)
 			{
-				(sender as WaveFormControl).hori_scaling = 2;
+				(sender as WaveFormControl).hori_scaling = default_hori_scaling;
 				(sender as WaveFormControl).ChangeScale(scale_x, scale_y);
 				(sender as WaveFormControl).SetSourceArea(source_height, source_width, source_visual_width, source_visual_height,
 					source_hori_offset, source_vert_offset, source_scale_x, source_scale_y);

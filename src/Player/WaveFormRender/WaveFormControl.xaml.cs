@@ -96,7 +96,7 @@ namespace dalroren.Player.WaveFormRender
 
             ThumbnailWidth = 300;
 
-            TrackSelector.ScaleView = 2;
+            TrackSelector.ScaleView = default_hori_scaling;
             // Registers this track's selector with the shared SelectorController instance.
             SelectorController.GetInstence().AddSelector(TrackSelector);
         }
