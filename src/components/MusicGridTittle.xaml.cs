@@ -128,7 +128,7 @@ namespace dalroren.components
             {
                 return;
             }
-            long time_of_128 = (long)Math.Round((x * hori_scaling / (scale_x_ * 3) * times_of_128));
+            long time_of_128 = (long)Math.Round((x * hori_scaling / (scale_x_ * MinEditWidth) * times_of_128));
             BarBeatTicksTimeSpan time = TimeConverter.ConvertTo<BarBeatTicksTimeSpan>(time_of_128, tempo_map_manager.TempoMap);
             if (editer.musicInfoType == MusicInfoType.tempo)
             {
@@ -226,7 +226,7 @@ namespace dalroren.components
 
         private void PopEdit(System.Windows.Point pos, MusicInfoEditer edit)
         {
-            long time_of_128 = (long)Math.Round((pos.X * hori_scaling / (scale_x_ * 3) * times_of_128));
+            long time_of_128 = (long)Math.Round((pos.X * hori_scaling / (scale_x_ * MinEditWidth) * times_of_128));
             BarBeatTicksTimeSpan time = TimeConverter.ConvertTo<BarBeatTicksTimeSpan>(time_of_128, tempo_map_manager.TempoMap);
             if (pos.Y > 0 && pos.Y < tempo_y)
             {
@@ -358,13 +358,13 @@ namespace dalroren.components
                     // 圆整计算，计算出均匀位置，这样小节边界点能计算到实际值
                     var total = next.Key - it.Key;
                     var divisition = ((TicksPerQuarterNoteTimeDivision)(tempo_map_manager.TempoMap.TimeDivision)).TicksPerQuarterNote / 32;
-                    end_view_x = view_x + total * 3 * scale_x_ / divisition / hori_scaling;
+                    end_view_x = view_x + total * MinEditWidth * scale_x_ / divisition / hori_scaling;
                 }
                 else
                 {
                     end_view_x = view_width;
                 }
-                for (;view_x < end_view_x; view_x += real_note_width * 3 * scale_x_ / hori_scaling, note_index++)
+                for (;view_x < end_view_x; view_x += real_note_width * MinEditWidth * scale_x_ / hori_scaling, note_index++)
                 {
                     if (null != renderRect)
                     {
@@ -486,7 +486,7 @@ namespace dalroren.components
             {
                 double temp_x = 0;
                 var time_of_128 = it.Key;
-                temp_x = time_of_128 * 3 * scale_x_ / divisition / hori_scaling;
+                temp_x = time_of_128 * MinEditWidth * scale_x_ / divisition / hori_scaling;
                 MusicInfoEditer editer = new MusicInfoEditer();
                 editer.musicInfoType = MusicInfoType.tempo;
                 var tempo_speed = it.Value.BeatsPerMinute();
@@ -513,7 +513,7 @@ namespace dalroren.components
             foreach (var it in kv2)
             {
                 var time_of_128 = it.Key;
-                double temp_x = time_of_128 * 3 * scale_x_ / divisition / hori_scaling;
+                double temp_x = time_of_128 * MinEditWidth * scale_x_ / divisition / hori_scaling;
                 MusicInfoEditer editer = new MusicInfoEditer();
                 editer.musicInfoType = MusicInfoType.time_signature;
                 editer.TextBlock.Text = it.Value.Numerator.ToString() + "/" + it.Value.Denominator.ToString();
@@ -636,7 +636,7 @@ namespace dalroren.components
                 time_signature_edit.Visibility = System.Windows.Visibility.Hidden;
                 return;
             }
-            BarBeatTicksTimeSpan time = TimeConverter.ConvertTo<BarBeatTicksTimeSpan>((long)Math.Round(x / (scale_x_ * 3) * this.hori_scaling * times_of_128), tempo_map_manager.TempoMap);
+            BarBeatTicksTimeSpan time = TimeConverter.ConvertTo<BarBeatTicksTimeSpan>((long)Math.Round(x / (scale_x_ * MinEditWidth) * this.hori_scaling * times_of_128), tempo_map_manager.TempoMap);
             if (show_tempo == true)
             {
                 double tempo_speed = tempo_map_manager.TempoMap.GetTempoAtTime(time).BeatsPerMinute();
@@ -824,14 +824,14 @@ namespace dalroren.components
         private void addSession_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             Point contentClickPosition = menu_location_;
-            long time_of_128 = (long)Math.Round((contentClickPosition.X * hori_scaling / (scale_x_ * 3) * times_of_128));
+            long time_of_128 = (long)Math.Round((contentClickPosition.X * hori_scaling / (scale_x_ * MinEditWidth) * times_of_128));
             model.music_source_file.InsertBarSlice(time_of_128, 1);
         }
 
         private void removeSession_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             Point contentClickPosition = menu_location_;
-            long time_of_128 = (long)Math.Round((contentClickPosition.X * hori_scaling / (scale_x_ * 3) * times_of_128));
+            long time_of_128 = (long)Math.Round((contentClickPosition.X * hori_scaling / (scale_x_ * MinEditWidth) * times_of_128));
             model.music_source_file.DeleteBarSlice(time_of_128, 1);
         }
 
