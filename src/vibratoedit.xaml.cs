@@ -154,12 +154,12 @@ namespace dalroren
         private void save_Vibrate(ObservableCollection<PresetData> ds)
         {
             // The whole collection is serialized every time, replacing the stored string.
-            var temp = new List<PresetData>();
+            var presets = new List<PresetData>();
             foreach (var d in ds)
             {
-                temp.Add(d);
+                presets.Add(d);
             }
-            string str = Newtonsoft.Json.JsonConvert.SerializeObject(temp);
+            string str = Newtonsoft.Json.JsonConvert.SerializeObject(presets);
             RegistryConfig.Default.VibratoPreSet = str;
         }
 

@@ -366,9 +366,9 @@ namespace dalroren.glob
             {
                 do
                 {
-                    var temp = new SortedList<string, string>();
-                    temp.Add("synthetize_hash", synthetize_hash);
-                    var res = await HttpRequester.HttpPost(host_ + "/v1/makesong/get_picth_line_result", temp, "");
+                    var param = new SortedList<string, string>();
+                    param.Add("synthetize_hash", synthetize_hash);
+                    var res = await HttpRequester.HttpPost(host_ + "/v1/makesong/get_picth_line_result", param, "");
                     if (!res.Result)
                     {
                         return new PitchLineResult { Error_msg = res.ErrorMessage };
