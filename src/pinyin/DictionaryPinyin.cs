@@ -118,8 +118,8 @@ namespace dalroren.pinyin
             // A null segmentation returns an empty list, so this run's notes are not added to the
             // result.
             if (rltLTR == null) return lstResult;
-            // item_index walks beat_items in step with the syllables, so the syllable count across all
-            // words must match the number of notes.
+            // item_index walks beat_items in step with the syllables, so the syllable count across
+            // all words must match the number of notes.
             int item_index = 0;
             for (int i = 0; i < rltLTR.Count; i++)
             {
@@ -133,13 +133,13 @@ namespace dalroren.pinyin
                     continue;
                 }
 
-                if (rltLTR[i].Length == 1 && !pinyin_dict.Dictionary.ContainsKey(rltLTR[i]))
+                if (rltLTR[i].Length == 1 && !dict.Dictionary.ContainsKey(rltLTR[i]))
                 {
                     pinyin = PinyinConvert.GetFirstPinYinCount(rltLTR[i].ToCharArray()[0]).ToLower();
                 }
                 else
                 {
-                    pinyin = pinyin_dict.Dictionary[rltLTR[i]].ToLower();
+                    pinyin = dict.Dictionary[rltLTR[i]].ToLower();
                 }
                 // Digits are stripped, and an entry left empty falls back to "a" so that every
                 // word still yields a syllable.
