@@ -310,7 +310,7 @@ namespace dalroren.glob
                 info.upload_status = UploadStatus.UPLOADING;
 
                 bool retried = false;
-                int finished_count = 0;
+                int finished_count = info.parts.FindAll(part => part.isUploaded).Count;
                 FileStream stream = file_info_obj.OpenRead();
                 for (int i=0; i<info.parts.Count; i++)
                 {

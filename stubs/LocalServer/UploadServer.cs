@@ -2,8 +2,10 @@
 // part and status on the host the init returns). It keeps what it receives: an authorization is
 // issued per bucket and file name and must come back with the upload; parts are stored at their
 // offsets, and the status is finished (1) once every part arrived and the whole file has the hash
-// given at init, uploading (0) while parts are missing, failed (2) when the hash differs. Errors
-// come as status 0 with "error_code" and a message in "data" or "errmsg".
+// given at init, uploading (0) while parts are missing, failed (2) when the hash differs. An init
+// for a file whose upload is unfinished resumes it, listing the parts already stored; PartsToDrop
+// answers that many parts with an error, as when the connection drops. Errors come as status 0
+// with "error_code" and a message in "data" or "errmsg".
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -33,6 +35,8 @@ namespace LocalServer
         /// Finished files by bucket/file name.
         /// </summary>
         public Dictionary<string, byte[]> UploadedFiles { get; } = new Dictionary<string, byte[]>();
+
+        public int PartsToDrop { get; set; }
 
         private void AddUploadRoutes()
         {
@@ -68,16 +72,19 @@ namespace LocalServer
                     return UploadError(UploadBadRequest, "errmsg", "bad request");
                 }
                 int count = (int)((size + part_size - 1) / part_size);
-                var upload = new ChunkedUpload
+                if (!chunked_.TryGetValue(key, out var upload) || upload.Hash != r.Query["hash"] || upload.Data.Length != size || upload.PartSize != part_size)
                 {
-                    UploadID = Guid.NewGuid().ToString("N"), Hash = r.Query["hash"], Data = new byte[size],
-                    Stored = new bool[count], PartSize = part_size
-                };
-                chunked_[key] = upload;
+                    upload = new ChunkedUpload
+                    {
+                        UploadID = Guid.NewGuid().ToString("N"), Hash = r.Query["hash"], Data = new byte[size],
+                        Stored = new bool[count], PartSize = part_size
+                    };
+                    chunked_[key] = upload;
+                }
                 bool finished = UploadedFiles.TryGetValue(key, out byte[] stored) && Md5(stored) == upload.Hash;
                 var parts = new JArray(Enumerable.Range(0, count).Select(i => new JObject
                 {
-                    { "isUploaded", finished ? 1 : 0 }, { "sn", i + 1 }, { "offset", (long)i * part_size },
+                    { "isUploaded", finished || upload.Stored[i] ? 1 : 0 }, { "sn", i + 1 }, { "offset", (long)i * part_size },
                     { "size", Math.Min(part_size, size - (long)i * part_size) }, { "hash", "" }
                 }));
                 return Ok(new JObject
@@ -94,6 +101,11 @@ namespace LocalServer
                     || !int.TryParse(r.Query["partSn"], out int sn) || sn < 1 || sn > upload.Stored.Length)
                 {
                     return UploadError(UploadBadRequest, "errmsg", "bad request");
+                }
+                if (PartsToDrop > 0)
+                {
+                    PartsToDrop--;
+                    return UploadError(UploadBadRequest, "errmsg", "connection lost");
                 }
                 int offset = (sn - 1) * upload.PartSize;
                 int length = Math.Min(r.Body.Length, upload.Data.Length - offset);

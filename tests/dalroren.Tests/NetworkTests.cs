@@ -121,6 +121,22 @@ namespace dalroren.Tests
         }
 
         [Fact]
+        public async Task ABigUploadCutOffAfterAPartFinishesWhenResumed()
+        {
+            var user = SignedIn("resumed");
+            var data = Enumerable.Range(0, 1200000).Select(i => (byte)(i * 11)).ToArray();
+            var file = UploadOf(data);
+            server_.PartsToDrop = 1;
+
+            string cut_off = await new Uploader().UploadFile(user, "vsingeraudio", file);
+            string resumed = await new Uploader().UploadFile(user, "vsingeraudio", file);
+
+            Assert.Null(cut_off);
+            Assert.Equal(file.filename, resumed);
+            Assert.Equal(data, server_.UploadedFiles["vsingeraudio/" + resumed]);
+        }
+
+        [Fact]
         public async Task TheAssistListDetailsAndDownloadMatchTheHeldAccompaniment()
         {
             var held = server_.AddAccompaniment("伴奏", "mp3", new byte[] { 9, 8, 7 }, new JObject
