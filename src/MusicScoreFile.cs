@@ -1240,7 +1240,7 @@ namespace dalroren
                 var map = new SortedList<string, TimeSpan>();
                 foreach (var accompaniment in current.Accompaniments)
                 {
-                    map.Add(accompaniment.Path, GetAccompanimentDuration(accompaniment.Path));
+                    map[accompaniment.Path] = GetAccompanimentDuration(accompaniment.Path);
                 }
                 AcompanimentDurationMap = map;
             }

@@ -116,6 +116,7 @@ namespace dalroren.components
                 System.Windows.Controls.Panel.SetZIndex(key, 1);
                 System.Windows.Controls.Canvas.SetLeft(key, 0);
                 System.Windows.Controls.Canvas.SetTop(key, i * key_height);
+                key.ori_rect = new System.Windows.Rect(0, i * key_height, 136, key_height);
                 key.Width = 157;
                 key.Height = key_height;
                 key.SetNumber((7 - (i % 7)).ToString());
@@ -137,6 +138,10 @@ namespace dalroren.components
 
         private void UserControl_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
+            if (keys != null)
+            {
+                return;
+            }
             keys = new SortedList();
             b_keys = new SortedList();
 
