@@ -578,7 +578,8 @@ namespace dalroren.glob
                             continue;
                         }
 
-                        var hash = Encryptor.MD5String(voice_data);
+                        // A range's file is cut and placed at its start, so the range is part of the key.
+                        var hash = Encryptor.MD5String(voice_data + start + end);
                         if (GetSingerFile(project, track.TrackID, hash).Length > 0)
                         {
                             singer_newest_hash_[track.TrackID] = hash;
