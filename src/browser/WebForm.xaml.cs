@@ -115,6 +115,9 @@ namespace dalroren.browser
                 string URL = command.GetValue("url").ToObject<string>();
                 if (URL == null || URL.Length == 0)
                     return false;
+                // The client fetches for the page only from the program's own hosts.
+                if (!Uri.TryCreate(URL, UriKind.Absolute, out Uri target) || !target.Host.EndsWith(".example"))
+                    return false;
                 string callback = command.GetValue("callback").ToObject<string>();
                 if (callback == null || callback.Length == 0)
                     return false;
